@@ -10,11 +10,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
     using Commons.Utils;
     using Commons.Objects.Attributes;
     using Commons.Utils.Diagnosis;
-    using System.Collections.Generic;
+    using global::System.Collections.Generic;
     using log4net;
     using System;
-    using System.Linq;
-    using System.Diagnostics;
+    using global::System.Linq;
+    using global::System.Diagnostics;
     using IXVEVO.TouchpointAnalyticsClient.Thermal;
     using IXVEVO.TouchpointAnalyticsClient.Interfaces.Thermal;
 

@@ -11,11 +11,11 @@
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
 {
     using System;
-    using System.Collections.Generic;
-    using System.Diagnostics;
-    using System.IO;
-    using System.Linq;
-    using System.Threading;
+    using global::System.Collections.Generic;
+    using global::System.Diagnostics;
+    using global::System.IO;
+    using global::System.Linq;
+    using global::System.Threading;
 
     using Commons;
     using Newtonsoft.Json;

@@ -30,7 +30,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.HPBios
         /// Set to the local time when the provider builds the record. It is not part of Equals or
         /// GetHashCode, so it never makes two records differ.
         /// </summary>
-        public override System.DateTime DateTime { get; set; }
+        public override global::System.DateTime DateTime { get; set; }
 
         /// <summary>
         /// Each property is serialized under the numeric string in its JsonProperty attribute

@@ -19,7 +19,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.DriverCrash
         /// The provider fills this from the dump's debug session time, or from the dump file's last
         /// write time when that text can't be parsed; it takes no part in Equals or GetHashCode.
         /// </summary>
-        public override System.DateTime DateTime { get; set; }
+        public override global::System.DateTime DateTime { get; set; }
 
         /// <summary>
         /// JSON keys are the strings "1" to "8" rather than the property names, so renaming a

@@ -9,7 +9,7 @@
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
 {
     using System;
-    using System.Collections.Generic;
+    using global::System.Collections.Generic;
     using Commons.MonitorModels;
     using Commons.Objects;
     using Commons.Utils;

@@ -8,8 +8,8 @@
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
 {
     using System;
-    using System.Collections.Generic;
-    using System.Linq;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
     using Commons;
     using Commons.Helper;
     using Commons.Interfaces;

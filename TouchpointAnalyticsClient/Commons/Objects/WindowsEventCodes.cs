@@ -1,0 +1,52 @@
+/*
+ * Event ids the client writes to the Windows event log, one per error or notice the providers report.
+ */
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
+{
+    public enum WindowsEventCodes
+    {
+        BusinessClientEvent = 1000,
+        DataProviderEventLogDetailedError = 1001,
+        DataProviderEventLogError = 1002,
+        DataProviderGenericEventId = 1003,
+        DisplayDataClassError = 1004,
+        DriverCrashProviderError = 1005,
+        DumpFileTraverseError = 1006,
+        ERROR_2506_1Module = 1007,
+        ERROR_2507_1Module = 1008,
+        ERROR_2508_1Module = 1009,
+        ERROR_2509_1Module = 1010,
+        ERROR_2510_1Module = 1011,
+        EVENT_CATEGORY_Thermal_CASL_CMD_NOT_FOUND = 1012,
+        EVENT_CATEGORY_Thermal_NOTHING_FOUND = 1013,
+        EVENT_SMART_DRIVE_EXECUTABLE_DIGITAL_SIGNATURE = 1014,
+        EVENT_THERMAL_HPGRAPHICS_LIB_NOT_RETURNED_ANY_DATA = 1015,
+        Exception_UnauthorizedProcess = 1016,
+        Exception_WindowsEventsProvider = 1017,
+        HP_BIOS_PROVIDER_WMI_QUERY_ERROR = 1018,
+        HpsaWmiBasebordError = 1019,
+        HpsaWmiComputerSystemError = 1020,
+        INVENTORY_COLLECTION_ERROR_APPLICATIONS_INSTALLED = 1021,
+        INVENTORY_COLLECTION_ERROR_GENERIC_PROVIDER = 1022,
+        InvalidWMIInstance = 1023,
+        MinidumpFolderCannotBeRead = 1024,
+        NO_DATA_AVAILABLE = 1025,
+        NoDataFound = 1026,
+        ProcessorNameNotFoundInWin32Processor = 1027,
+        ProcessorValuesNotFound = 1028,
+        ProviderBiosphereCaslError = 1029,
+        ProviderBiosphereGenericError = 1030,
+        ProviderError = 1031,
+        SystemPropertiesRegistryValueError = 1032,
+        ThermalMonitorDataNotCollected = 1033,
+        WMI_DOESNOT_EXIST_ON_THIS_DEVICE = 1034,
+        Warn_ChannelDoesnotExist = 1035,
+        Warn_ChannelNotFound = 1036,
+        WindowsUpdatesLog = 1037,
+        WindowsUpdatesProviderError = 1038,
+        WindowsUpdatesProviderWarning = 1039,
+        WindowsUpdatesTimeOut = 1040,
+        WmiHpInstrumentedServiceError = 1041,
+        WmiQueryReturnedNull = 1042,
+    }
+}
