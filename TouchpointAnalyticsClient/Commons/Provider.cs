@@ -6,9 +6,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using Newtonsoft.Json;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons
@@ -23,6 +25,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         /// Number of records this provider handed to its collector.
         /// </summary>
         public int DataClassCollected { get; set; }
+
+        /// <summary>
+        /// The provider's own data source and additional data folders, and those shared by name.
+        /// </summary>
+        protected string ProviderDataSourceFolder => SharedProviderDataSourceFolder(Name);
+        protected string AdditionalDataFolder => AdditionalSharedDataFolder(Name);
+        protected string SharedProviderDataSourceFolder(string name) => Path.Combine(TouchpointAnalyticsClientConstants.ProviderDataFolderPath, name);
+        protected string AdditionalSharedDataFolder(string name) => Path.Combine(TouchpointAnalyticsClientConstants.AdditionalDataFolderPath, name);
 
         public abstract void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector);
 
