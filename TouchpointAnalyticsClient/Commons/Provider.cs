@@ -15,16 +15,16 @@ using Newtonsoft.Json;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons
 {
-    public abstract class Provider
+    public abstract class Provider : Utils.ProviderLogInfoUtils
     {
-        public abstract string Name { get; }
+        public abstract override string Name { get; }
         public abstract Type DataClassType { get; }
         public abstract WindowsEventCodes DefaultErrorCode { get; }
 
         /// <summary>
         /// Number of records this provider handed to its collector.
         /// </summary>
-        public int DataClassCollected { get; set; }
+        public override int DataClassCollected { get; set; }
 
         /// <summary>
         /// The provider's own data source and additional data folders, and those shared by name.

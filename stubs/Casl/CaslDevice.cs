@@ -1,0 +1,41 @@
+/*
+ * Stand-in for the firmware command interface (CASL), a device service present only on the
+ * maker's machines. Its readings are the JSON file named by the environment variable
+ * CASL_READINGS_FILE; the interface is present when that file exists:
+ *   {"version": "6.3.0.0",
+ *    "values": {"<value name>": "<value>"},
+ *    "commands": {"<command name>": {"<request bytes as lower-case hex, e.g. 03000000>": "<reply bytes, base64>"}}}
+ * A value or command request the file does not hold fails as the device fails an unknown one.
+ */
+using System;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace Casl
+{
+    public static class CaslDevice
+    {
+        private static string ReadingsFile => Environment.GetEnvironmentVariable("CASL_READINGS_FILE");
+
+        public static bool Present => !string.IsNullOrEmpty(ReadingsFile) && File.Exists(ReadingsFile);
+
+        public static string Version => (string)Readings()["version"];
+
+        public static string GetValue(string name)
+        {
+            return (string)(Readings()["values"]?[name] ?? throw new InvalidOperationException("Unknown CASL value " + name));
+        }
+
+        public static byte[] Execute(string command, byte[] request)
+        {
+            var key = BitConverter.ToString(request).Replace("-", "").ToLowerInvariant();
+            var reply = Readings()["commands"]?[command]?[key] ?? throw new InvalidOperationException($"CASL command {command} has no reply to {key}");
+            return Convert.FromBase64String((string)reply);
+        }
+
+        private static JObject Readings()
+        {
+            return JObject.Parse(File.ReadAllText(ReadingsFile));
+        }
+    }
+}
