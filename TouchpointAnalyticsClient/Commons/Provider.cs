@@ -22,6 +22,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         public abstract WindowsEventCodes DefaultErrorCode { get; }
 
         /// <summary>
+        /// The module the provider runs in the service beside its passes; none by default.
+        /// </summary>
+        public virtual IProviderServiceModule ServiceModule => null;
+
+        /// <summary>
         /// Number of records this provider handed to its collector.
         /// </summary>
         public override int DataClassCollected { get; set; }

@@ -3,12 +3,13 @@
  * maker's machines. Its readings are the JSON file named by the environment variable
  * CASL_READINGS_FILE; the interface is present when that file exists:
  *   {"version": "6.3.0.0",
- *    "values": {"<value name>": "<value>"},
+ *    "values": {"<value name>": "<value text>" or a JSON value, reported as its JSON text},
  *    "commands": {"<command name>": {"<request bytes as lower-case hex, e.g. 03000000>": "<reply bytes, base64>"}}}
  * A value or command request the file does not hold fails as the device fails an unknown one.
  */
 using System;
 using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Casl
@@ -23,7 +24,8 @@ namespace Casl
 
         public static string GetValue(string name)
         {
-            return (string)(Readings()["values"]?[name] ?? throw new InvalidOperationException("Unknown CASL value " + name));
+            var value = Readings()["values"]?[name] ?? throw new InvalidOperationException("Unknown CASL value " + name);
+            return value.Type == JTokenType.String ? (string)value : value.ToString(Formatting.None);
         }
 
         public static byte[] Execute(string command, byte[] request)
@@ -35,7 +37,7 @@ namespace Casl
 
         private static JObject Readings()
         {
-            return JObject.Parse(File.ReadAllText(ReadingsFile));
+            return JsonConvert.DeserializeObject<JObject>(File.ReadAllText(ReadingsFile), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
     }
 }

@@ -12,7 +12,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
     using Commons.Utils.Diagnosis;
     using global::System.Collections.Generic;
     using log4net;
-    using System;
+    using global::System;
     using global::System.Linq;
     using global::System.Diagnostics;
     using IXVEVO.TouchpointAnalyticsClient.Thermal;
@@ -195,12 +195,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
             if (CheckCaslPresence)
             {
                 // The request is four bytes: the command code followed by three zero bytes. The
-                // same variable then receives the reply, whose first byte callers read as the
-                // number of readings.
-                data = new byte[] { commandCode, 0x00, 0x00, 0x00 };
+                // reply, whose first byte callers read as the number of readings, goes to data,
+                // which stays null when the command throws.
+                byte[] request = new byte[] { commandCode, 0x00, 0x00, 0x00 };
                 try
                 {
-                    data = CaslUtils.ExecuteCaslCommand<byte[]>(THERMAL_DIAGNOSTICS_CASL_COMMAND, data);
+                    data = CaslUtils.ExecuteCaslCommand<byte[]>(THERMAL_DIAGNOSTICS_CASL_COMMAND, request);
                 }
                 catch (Exception exp)
                 {

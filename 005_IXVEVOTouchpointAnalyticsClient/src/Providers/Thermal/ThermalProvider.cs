@@ -10,7 +10,7 @@
  */
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
 {
-    using System;
+    using global::System;
     using global::System.Collections.Generic;
     using global::System.Diagnostics;
     using global::System.IO;
@@ -30,7 +30,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
     using Commons.Utils.Diagnosis;
     using Commons.TouchpointGraphicDataModel;
     using DataClasses.Thermal;
-    using Commons.TouchpointGraphicEnums;
+    using static Commons.TouchpointGraphicEnums;
 
     /// <summary>
     /// Thermal Provider

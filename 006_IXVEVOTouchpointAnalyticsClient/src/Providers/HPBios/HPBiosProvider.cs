@@ -129,7 +129,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.HPBios
                 dataClass.MEFWVer = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("FirmwareVer"));
                 dataClass.MEMgmtMd = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("MgtMode"));
                 dataClass.AstTrackNo = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("AsstTrack"));
-                dataClass.IdlPowSvngs = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("IntgVideo"));
+                dataClass.IdlPowSvngs = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("IdlePower"));
+                dataClass.IntgVideo = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("IntgVideo"));
                 dataClass.PS2MsWakeup = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("MouseWakeUp"));
                 dataClass.SlpStBlnkRts = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("BlinkRates"));
                 dataClass.S5MaxPowSav = Utils.GetBiosAttributeValue(data, Utils.GetBiosAttribute("PowerSavings"));
