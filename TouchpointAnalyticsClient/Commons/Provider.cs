@@ -76,6 +76,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         }
 
         /// <summary>
+        /// Hands on the hot-plug records, the current ones not in the saved state and, marked
+        /// "missing", the saved ones gone without a hot-plug record; then saves the current ones.
+        /// </summary>
+        protected void MergeAndCollectDataclasses<T>(List<T> current, List<T> realTime, ProviderStateFile stateFile, IDataClassCollector collector) where T : DataClass, IDetectable
+        {
+            var saved = ReadState<T>(stateFile);
+            var added = current.Where(item => saved.All(old => old.ID != item.ID));
+            var missing = saved.Where(old => current.Concat(realTime).All(item => item.ID != old.ID)).ToList();
+            missing.ForEach(item => item.Detected = "missing");
+            CollectDataClasses(realTime.Concat(added).Concat(missing), collector);
+            stateFile.WriteFile(JsonConvert.SerializeObject(current));
+        }
+
+        /// <summary>
         /// Hands on every record and saves the given state text.
         /// </summary>
         protected void CollectAndSaveInProviderState<T>(List<T> dataClasses, ProviderStateFile stateFile, IDataClassCollector collector, string state) where T : DataClass

@@ -69,7 +69,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             // Any state other than Stopped counts as a timeout. The method then logs a warning and
             // returns, so CollectOnlyNewDataclasses is not called and the state file is not passed
             // on in this run.
-            if (windowsUpdateThread.ThreadState != System.Threading.ThreadState.Stopped)
+            if (windowsUpdateThread.ThreadState != global::System.Threading.ThreadState.Stopped)
             {
                 windowsUpdateThread.Abort();
 

@@ -5,7 +5,7 @@
  */
 namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Display
 {
-    using System;
+    using global::System;
     using Commons.Interfaces;
     using Commons.Json;
     using Commons.Objects;

@@ -8,7 +8,7 @@
  */
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
 {
-    using System;
+    using global::System;
     using global::System.Collections.Generic;
     using Commons.MonitorModels;
     using Commons.Objects;

@@ -7,7 +7,7 @@
  */
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
 {
-    using System;
+    using global::System;
     using global::System.Collections.Generic;
     using global::System.Linq;
     using Commons;
