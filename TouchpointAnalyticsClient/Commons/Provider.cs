@@ -76,13 +76,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         }
 
         /// <summary>
-        /// Hands on the hot-plug records, the current ones not in the saved state and, marked
-        /// "missing", the saved ones gone without a hot-plug record; then saves the current ones.
+        /// Hands on the hot-plug records, the current ones in neither the saved state nor a hot-plug
+        /// record and, marked "missing", the saved ones gone without a hot-plug record; then saves
+        /// the current ones.
         /// </summary>
         protected void MergeAndCollectDataclasses<T>(List<T> current, List<T> realTime, ProviderStateFile stateFile, IDataClassCollector collector) where T : DataClass, IDetectable
         {
             var saved = ReadState<T>(stateFile);
-            var added = current.Where(item => saved.All(old => old.ID != item.ID));
+            var added = current.Where(item => saved.Concat(realTime).All(old => old.ID != item.ID));
             var missing = saved.Where(old => current.Concat(realTime).All(item => item.ID != old.ID)).ToList();
             missing.ForEach(item => item.Detected = "missing");
             CollectDataClasses(realTime.Concat(added).Concat(missing), collector);

@@ -2,11 +2,9 @@
  * Stand-in for System.Management's event watcher (WMI event subscriptions on Windows). Start
  * takes the "events" list of the JSON repository file that WMI_REPOSITORY names (see
  * WmiRepository.cs), keeps the events of the watcher's namespace that match its WQL event query,
- * and raises EventArrived for each of them once, in file order, on a background thread.
+ * and raises EventArrived for each of them once, in file order, before it returns: they stand for
+ * the events already pending when the watcher subscribes, so Stop has nothing left to end.
  */
-using System.Collections.Generic;
-using System.Threading;
-
 namespace System.Management
 {
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
@@ -25,7 +23,6 @@ namespace System.Management
     {
         private readonly string _scope;
         private readonly string _query;
-        private volatile bool _stopped;
 
         public ManagementEventWatcher(string scope, string query)
         {
@@ -37,25 +34,14 @@ namespace System.Management
 
         public void Start()
         {
-            List<ManagementBaseObject> events = WmiRepository.Events(_scope, _query);
-            _stopped = false;
-            new Thread(() =>
+            foreach (var e in WmiRepository.Events(_scope, _query))
             {
-                foreach (var e in events)
-                {
-                    if (_stopped)
-                    {
-                        break;
-                    }
-
-                    EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
-                }
-            }) { IsBackground = true }.Start();
+                EventArrived?.Invoke(this, new EventArrivedEventArgs(e));
+            }
         }
 
         public void Stop()
         {
-            _stopped = true;
         }
     }
 }

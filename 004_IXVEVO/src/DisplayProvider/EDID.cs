@@ -140,9 +140,9 @@ namespace DisplayProvider
         {
             get
             {
-                // The byte is taken as centimetres and truncated to whole inches; for example 60
-                // cm gives 23.62 and so 23.
-                return CmsToInches(ReadByte(0x15));
+                // Byte 0x16 holds the vertical size in centimetres (0x15 the horizontal one),
+                // truncated to whole inches; for example 34 cm gives 13.39 and so 13.
+                return CmsToInches(ReadByte(0x16));
             }
         }
 
@@ -150,7 +150,7 @@ namespace DisplayProvider
         {
             get
             {
-                return CmsToInches(ReadByte(0x16));
+                return CmsToInches(ReadByte(0x15));
             }
         }
 

@@ -15,7 +15,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 {
     public class PnPMonitorHelper
     {
-        private readonly string _folder;
         private readonly string _name;
         private readonly string _dateFormat;
 
@@ -23,8 +22,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             _name = name;
             _dateFormat = dateFormat;
-            _folder = Path.Combine(TouchpointAnalyticsClientConstants.ProviderDataFolderPath, name);
         }
+
+        private string _folder => Path.Combine(TouchpointAnalyticsClientConstants.ProviderDataFolderPath, _name);
 
         private string BaseLinePath => Path.Combine(_folder, _name + "_baseline.json");
 
