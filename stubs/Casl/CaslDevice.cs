@@ -5,9 +5,11 @@
  *   {"version": "6.3.0.0",
  *    "values": {"<value name>": "<value text>" or a JSON value, reported as its JSON text},
  *    "commands": {"<command name>": {"<request bytes as lower-case hex, e.g. 03000000>": "<reply bytes, base64>"}}}
+ * A reply may also be a list of replies, the readings of a sensor over time: each call takes the next.
  * A value or command request the file does not hold fails as the device fails an unknown one.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -32,8 +34,16 @@ namespace Casl
         {
             var key = BitConverter.ToString(request).Replace("-", "").ToLowerInvariant();
             var reply = Readings()["commands"]?[command]?[key] ?? throw new InvalidOperationException($"CASL command {command} has no reply to {key}");
+            if (reply is JArray trace)
+            {
+                Taken.TryGetValue(command + key, out int taken);
+                Taken[command + key] = taken + 1;
+                reply = trace[taken % trace.Count];
+            }
             return Convert.FromBase64String((string)reply);
         }
+
+        private static readonly Dictionary<string, int> Taken = new Dictionary<string, int>();
 
         private static JObject Readings()
         {
