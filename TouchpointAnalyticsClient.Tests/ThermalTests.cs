@@ -1,13 +1,16 @@
 /*
  * Thermal (005): 7.17 records from the firmware interface stand-in (CASL_READINGS_FILE), the
- * stand-in SMART tool failing its signature check, a failing command giving no records, and the
- * ThermalMonitor samples aggregated into 7.46 records by the statistic attributes.
+ * stand-in SMART tool failing its signature check, a failing command giving no records, the GPU
+ * helper (011) serving GPU temperatures (under Xvfb, for its message loop), and the ThermalMonitor
+ * samples aggregated into 7.46 records by the statistic attributes.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Statistic;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal;
 using IXVEVO.TouchpointAnalyticsClient.Providers.Thermal;
@@ -94,6 +97,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             Environment.SetEnvironmentVariable("CASL_READINGS_FILE", Path.Combine(_data, "absent.json"));
             Assert.Empty(Collect());
+        }
+
+        [Fact]
+        public void GpuHelper_RefusesRegisterWithoutIds_ServesThermalTemperatures_RunsOnce()
+        {
+            var helper = new GPUProcessInfoHandler();
+            helper.StartGpuProcess("-m REGISTER_DEVICEIDS");
+            Assert.True(SpinWait.SpinUntil(() => !helper.TouchpointGPUProcessisRunning(), 10000));
+
+            var wmi = Path.Combine(_data, "wmi.json");
+            File.WriteAllText(wmi, JsonConvert.SerializeObject(new { namespaces = new Dictionary<string, object>
+                { ["root\\cimv2"] = new { Win32_VideoController = new[] { new { PNPDeviceID = "PCI\\VEN_10DE&DEV_25B8" } } } } }));
+            var temperatures = Path.Combine(_data, "gpu.json");
+            File.WriteAllText(temperatures, "[{ \"vendorId\": \"10DE\", \"name\": \"RTX\", \"temperature\": 57 }]");
+            Environment.SetEnvironmentVariable("GPU_TEMPERATURES_FILE", temperatures);
+            Readings(new Dictionary<byte, byte[]> { [0] = new byte[] { 1, 45 } });
+
+            Assert.Equal(new[] { "Sensor CPU-1 45 WMIThermalDiags", "Sensor GPU-10DE 57 HPGraphicsLibrary" }, Collect());
+            // The first helper keeps running, so another start ends at once.
+            helper.StartGpuProcess("-m GetGPUTemperature -a \"10DE\" -c \"Thermal\"");
+            Assert.True(SpinWait.SpinUntil(() => !helper.TouchpointGPUProcessisRunning(), 10000));
         }
 
         [Fact]

@@ -18,11 +18,11 @@ namespace TouchpointGpuInfo.Util
 
         /// <summary>
         /// Returns the token that follows paramKey with every double quote removed. If paramKey is
-        /// the last token, ElementAtOrDefault yields null, which becomes an empty string.
+        /// absent or the last token, the value is an empty string.
         /// </summary>
         private static string GetBuildArgsValue(List<string> arguments, string paramKey)
         {
-            string paramValue = arguments.ElementAtOrDefault(arguments.IndexOf(paramKey) + 1);
+            string paramValue = arguments.Contains(paramKey) ? arguments.ElementAtOrDefault(arguments.IndexOf(paramKey) + 1) : null;
             if (!string.IsNullOrEmpty(paramValue))
             {
                 paramValue = paramValue.Replace("\"", string.Empty);
