@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal;
 using IXVEVO.TouchpointAnalyticsClient.Providers.ApplicationsInstalled;
@@ -63,6 +64,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Service
                 Console.Error.WriteLine($"{provider.Name}: {provider.DataClassCollected} record(s)");
             }
             pnpWatcher.Stop();
+            // The pass is over: the GPU helper that Thermal started stops, so ThermalMonitor starts its own.
+            new GPUProcessInfoHandler().StopGpuProcess();
             if (args.Length == 0 || args.Contains("ThermalMonitor", StringComparer.OrdinalIgnoreCase))
             {
                 RunThermalMonitor(collector);
