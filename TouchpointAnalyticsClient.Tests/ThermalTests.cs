@@ -40,9 +40,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Directory.CreateDirectory(_data);
             Environment.SetEnvironmentVariable("TOUCHPOINT_DATA", _data);
             // No graphics card: the GPU helper is not asked.
+            VideoControllers();
+        }
+
+        /// <summary>
+        /// Writes the WMI repository with the given video controllers.
+        /// </summary>
+        private void VideoControllers(params object[] controllers)
+        {
             var wmi = Path.Combine(_data, "wmi.json");
             File.WriteAllText(wmi, JsonConvert.SerializeObject(new { namespaces = new Dictionary<string, object>
-                { ["root\\cimv2"] = new { Win32_VideoController = new object[0] } } }));
+                { ["root\\cimv2"] = new { Win32_VideoController = controllers } } }));
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
         }
 
@@ -106,9 +114,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             helper.StartGpuProcess("-m REGISTER_DEVICEIDS");
             Assert.True(SpinWait.SpinUntil(() => !helper.TouchpointGPUProcessisRunning(), 10000));
 
-            var wmi = Path.Combine(_data, "wmi.json");
-            File.WriteAllText(wmi, JsonConvert.SerializeObject(new { namespaces = new Dictionary<string, object>
-                { ["root\\cimv2"] = new { Win32_VideoController = new[] { new { PNPDeviceID = "PCI\\VEN_10DE&DEV_25B8" } } } } }));
+            VideoControllers(new { PNPDeviceID = "PCI\\VEN_10DE&DEV_25B8" });
             var temperatures = Path.Combine(_data, "gpu.json");
             File.WriteAllText(temperatures, "[{ \"vendorId\": \"10DE\", \"name\": \"RTX\", \"temperature\": 57 }]");
             Environment.SetEnvironmentVariable("GPU_TEMPERATURES_FILE", temperatures);

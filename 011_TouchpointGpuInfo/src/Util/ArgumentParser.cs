@@ -22,7 +22,8 @@ namespace TouchpointGpuInfo.Util
         /// </summary>
         private static string GetBuildArgsValue(List<string> arguments, string paramKey)
         {
-            string paramValue = arguments.Contains(paramKey) ? arguments.ElementAtOrDefault(arguments.IndexOf(paramKey) + 1) : null;
+            int keyIndex = arguments.IndexOf(paramKey);
+            string paramValue = keyIndex < 0 ? null : arguments.ElementAtOrDefault(keyIndex + 1);
             if (!string.IsNullOrEmpty(paramValue))
             {
                 paramValue = paramValue.Replace("\"", string.Empty);
