@@ -1,14 +1,14 @@
 /*
  * Installed applications (part 003): Uninstall entries of the machine and of the interactive user
  * in Mono's registry (a temporary store through MONO_REGISTRY_PATH when none is set), turned into
- * 7.25 records and reported missing once removed; store names resolved through the request file
- * and the shlwapi stand-in.
+ * 7.25 records and reported missing once removed; store packages of the user with names resolved
+ * through the request file and the shlwapi stand-in.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml.Serialization;
+using System.Reflection;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
@@ -16,7 +16,6 @@ using IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Util;
 using IXVEVO.TouchpointAnalyticsClient.Providers.ApplicationsInstalled;
 using Microsoft.Win32;
-using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
@@ -97,22 +96,28 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         [Fact]
-        public void StoreNamesResolveByIndexAndUnresolvedOnesAreDropped()
+        public void StorePackagesOfTheUserGetResolvedNamesAndUnresolvedOnesAreDropped()
         {
-            var request = Path.Combine(_folder, "request.prc.tmp.del");
-            using (var writer = new StreamWriter(request))
-            {
-                new XmlSerializer(typeof(List<WinStoreAppsInstallData>)).Serialize(writer, new List<WinStoreAppsInstallData>
-                {
-                    new WinStoreAppsInstallData { Index = 1, ResourceString = StoreName, DisplayName = "" },
-                    new WinStoreAppsInstallData { Index = 2, ResourceString = "@{Other.App_1.0.0.0_x64__abc?ms-resource://Other.App/Resources/Name}", DisplayName = "" }
-                });
-            }
-            var apps = new List<ApplicationsInstalledDataClass> { new ApplicationsInstalledDataClass { Name = "Alpha Editor" }, new ApplicationsInstalledDataClass(), new ApplicationsInstalledDataClass() };
+            const string repository = Sid + @"\Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository";
+            const string notes = "Contoso.Notes_2.3.1.0_x64__8wekyb3d8bbwe";
+            Entry(Registry.Users, repository + @"\Packages\" + notes, ("DisplayName", StoreName), ("PackageID", notes),
+                ("PackageRootFolder", @"C:\Program Files\WindowsApps\" + notes));
+            Entry(Registry.Users, repository + @"\Families\Contoso.Notes_8wekyb3d8bbwe\" + notes, ("InstallTime", 133500000000000000L));
+            Entry(Registry.Users, Sid + @"\Software\Classes\Extensions\ContractId\Windows.Launch\PackageId\" + notes + @"\ActivatableClassId\App", ("Vendor", "Contoso"));
+            Entry(Registry.Users, repository + @"\Packages\Other.App_1.0.0.0_x64__abc", ("DisplayName", "@{Other.App_1.0.0.0_x64__abc?ms-resource://Other.App/Resources/Name}"),
+                ("PackageRootFolder", @"C:\Program Files\WindowsApps\Other.App_1.0.0.0_x64__abc"));
+            var manager = new SoftwarePackageManager();
+            // The store walk runs only where the OS reports Win32NT, which Mono on Linux never does, and
+            // Mono has no folder ACLs, so the exchange folder is made beforehand (an existing one is used as it is).
+            Directory.CreateDirectory(Path.Combine(_folder, "ProviderData", "WinStoreApps_Temp"));
+            typeof(SoftwarePackageManager).GetField("_canCollectStoreApp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, true);
+            var apps = new List<ApplicationsInstalledDataClass> { new ApplicationsInstalledDataClass { Name = "Alpha Editor" } };
 
-            new SoftwarePackageManager().InsertWinStoreAppsData(ProcessInfoUtils.GetWinStoreAppInfo(_folder, request, true), apps);
+            manager.FindStorePackages(apps);
 
+            var store = apps.Last();
             Assert.Equal(new[] { "Alpha Editor", "Contoso Notes" }, apps.Select(app => app.Name));
+            Assert.Equal(("Store", "User", "2.3.1.0", "Contoso", new DateTime(2024, 1, 17)), (store.AppType, store.InstallContext, store.Version, store.Vendor, store.InstallDate?.Date));
         }
     }
 }
