@@ -67,7 +67,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             return new { DeviceID = deviceId, MonitorType = "Generic PnP Monitor", PNPDeviceID = pnpDeviceId, DisplayType = 0, Status = "OK", ScreenHeight = 1080, ScreenWidth = 1920 };
         }
 
-        private object Event(string eventClass)
+        private object Event(string eventClass, string device = null)
         {
             return new
             {
@@ -75,7 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 __CLASS = eventClass,
                 __DERIVATION = new[] { "__InstanceOperationEvent" },
                 TIME_CREATED = 133480000000000000,
-                TargetInstance = new { __CLASS = "Win32_PnPEntity", PNPDeviceID = _device, ClassGuid = "{4d36e96e-e325-11ce-bfc1-08002be10318}" },
+                TargetInstance = new { __CLASS = "Win32_PnPEntity", PNPDeviceID = device ?? _device, ClassGuid = "{4d36e96e-e325-11ce-bfc1-08002be10318}" },
             };
         }
 
@@ -126,6 +126,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             var entries = DisplayCommon.CollectRealTimeDataClasses();
             Assert.Equal(new[] { "detected 104NTKF3A912", "missing 104NTKF3A912" }, entries.Select(e => e.Detected + " " + e.DisplaySerialNumber));
+        }
+
+        [Fact]
+        public void MonitorPluggedWithoutEdidOrDesktopMonitorRowTakesItsSnapshotRecord()
+        {
+            Repository(new[] { Monitor("DesktopMonitor1", @"DISPLAY\AUO21ED\1") });
+            var watcher = new PnPEntityWatcher();
+            new DisplayMonitor().Subscribe(watcher);
+            Repository(new object[0], Event("__InstanceCreationEvent", @"DISPLAY\AUO21ED\1"));
+
+            watcher.Start();
+            watcher.Stop();
+
+            Assert.Equal(new[] { "detected DesktopMonitor1" }, DisplayCommon.CollectRealTimeDataClasses().Select(e => e.Detected + " " + e.DeviceID));
+        }
+
+        [Fact]
+        public void RecordsWithoutSerialCompareEqual_AbsentConnectorIsUnknown()
+        {
+            Assert.True(new DisplayDataClass { DisplayName = @"DISPLAY\AUO21ED\1" }.Equals(new DisplayDataClass { DisplayName = @"DISPLAY\AUO21ED\1" }));
+            Assert.Equal("Unknown", Utils.GetVideoOutputTechnology(null));
         }
 
         [Fact]

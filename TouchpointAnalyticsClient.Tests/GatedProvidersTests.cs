@@ -66,7 +66,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Directory.CreateDirectory(parserFolder);
             File.WriteAllText(Path.Combine(parserFolder, "output.txt"), parserOutput);
             var parser = Path.Combine(parserFolder, "dumpchk.exe");
-            File.WriteAllText(parser, "#!/bin/sh\ncat \"$(dirname \"$0\")/output.txt\"\n");
+            // A dump given its own output file (<dump name>.txt) gets that output.
+            File.WriteAllText(parser, "#!/bin/sh\ncat \"$(dirname \"$0\")/$(basename \"$1\").txt\" 2>/dev/null || cat \"$(dirname \"$0\")/output.txt\"\n");
             Process.Start("chmod", "+x \"" + parser + "\"").WaitForExit();
             var dumps = Path.Combine(_data, "AdditionalData", "DriverCrash");
             Directory.CreateDirectory(dumps);
@@ -121,6 +122,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             new CheckedDriverCrashProvider().CollectNewDataClasses(State("DriverCrash-none"), collector);
             var unknown = (DriverCrashDataClass)Assert.Single(collector.Records);
             Assert.Equal(("Unable to determine", "Unable to determine", "Unable to determine"), (unknown.CausedByDriver, unknown.CrashOffset, unknown.DriverVersion));
+        }
+
+        [Fact]
+        public void DriverCrash_DumpsWithTruncatedOrNoOutputLeaveTheOtherRecordsAndAreAllDone()
+        {
+            var dump = PrepareDump(string.Format(Header, "Mon Jan 15 08:00:01.123 2024"));
+            foreach (var output in new[] { ("Mini011624-01.dmp", "BugCheckCode\n"), ("Mini011724-01.dmp", "") })
+            {
+                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(dump), output.Item1), new byte[] { 0x4d, 0x44, 0x4d, 0x50 });
+                File.WriteAllText(Path.Combine(_data, "ProviderData", "DriverCrash", "x64", output.Item1 + ".txt"), output.Item2);
+            }
+            var collector = new RecordingCollector();
+
+            new CheckedDriverCrashProvider().CollectNewDataClasses(State("DriverCrash"), collector);
+
+            // The dump without output is still a crash, with no code and no session time.
+            Assert.Equal(new[] { "000000d1", null }, collector.Records.Cast<DriverCrashDataClass>().Select(record => record.BugCheckCode).OrderBy(code => code == null));
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(dump)));
+            Assert.Equal(3, State("DriverCrash").ReadFile().Split(new[] { Environment.NewLine }, StringSplitOptions.None).Length);
         }
 
         [Fact]

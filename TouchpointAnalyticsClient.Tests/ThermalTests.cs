@@ -96,12 +96,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         [Fact]
-        public void ThermalProvider_FailingCommandGivesNoRecords_NoInterfaceNone()
+        public void ThermalProvider_FailingCommandOrEmptyReplyGivesNoRecords_NoInterfaceNone()
         {
             // The stand-in fails the commands the file holds no reply to.
             Readings(new Dictionary<byte, byte[]> { [0] = new byte[] { 1, 47 } });
             Assert.Equal(new[] { "Sensor CPU-1 47 WMIThermalDiags" }, Collect());
             Assert.Contains(Log.GetEvents(), e => e.RenderedMessage.StartsWith("Error executing ThermalDiagnostics command"));
+
+            // An empty processor reply gives no processor records; the other sources still count.
+            Readings(new Dictionary<byte, byte[]> { [0] = new byte[0], [3] = new byte[] { 1, 30 } });
+            Assert.Equal(new[] { "Fan Fan-1 30 WMIThermalDiags" }, Collect());
 
             Environment.SetEnvironmentVariable("CASL_READINGS_FILE", Path.Combine(_data, "absent.json"));
             Assert.Empty(Collect());

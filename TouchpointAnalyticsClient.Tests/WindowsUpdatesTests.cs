@@ -23,7 +23,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         {
             return new
             {
-                UpdateID = id, Title = title, Description = "d", Type = "Software", IsHidden = hidden, IsInstalled = installed,
+                UpdateID = id, Title = title, Description = "d", Type = "utSoftware", IsHidden = hidden, IsInstalled = installed,
                 IsDownloaded = downloaded, MinDownloadSize = 0, MaxDownloadSize = 2048, MsrcSeverity = "Important",
                 DownloadPriority = priority ?? "dpNormal", DeploymentAction = deployment
             };

@@ -28,6 +28,16 @@ namespace System.Diagnostics.Eventing.Reader
         }
     }
 
+    /// <summary>
+    /// The local event store: its channels are the logs of Mono's store.
+    /// </summary>
+    public class EventLogSession
+    {
+        public static EventLogSession GlobalSession { get; } = new EventLogSession();
+
+        public IEnumerable<string> GetLogNames() => EventLog.GetEventLogs().Select(log => log.Log);
+    }
+
     public class EventLogQuery
     {
         internal string Path { get; }

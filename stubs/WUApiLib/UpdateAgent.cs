@@ -2,7 +2,7 @@
  * Stand-in for the Windows Update agent, the COM server behind UpdateSession, which runs only on
  * Windows. Its update list is the JSON file named by the environment variable WUA_UPDATES_FILE:
  * an array of updates, each an object of IUpdate property names and values, e.g.
- *   {"UpdateID": "...", "Title": "... (KB5034441)", "Description": "...", "Type": "Software",
+ *   {"UpdateID": "...", "Title": "... (KB5034441)", "Description": "...", "Type": "utSoftware",
  *    "IsHidden": false, "IsInstalled": true, "IsDownloaded": true, "MinDownloadSize": 0,
  *    "MaxDownloadSize": 1048576, "MsrcSeverity": "Important", "DownloadPriority": "dpNormal",
  *    "DeploymentAction": "Installation"}
@@ -116,6 +116,7 @@ namespace Interop.WUApiLib
         public decimal MaxDownloadSize => Read<decimal>("MaxDownloadSize");
         public decimal MinDownloadSize => Read<decimal>("MinDownloadSize");
         public string MsrcSeverity => Read<string>("MsrcSeverity");
+        public UpdateType Type => Read<UpdateType>("Type");
         public DownloadPriority DownloadPriority => Read<DownloadPriority>("DownloadPriority");
 
         private T Read<T>(string name)

@@ -46,7 +46,7 @@ namespace TouchpointGpuInfo.Handler
         private string[] GetRunnungNamePipeServer()
         {
             var names = new List<string>();
-            if(names != null && names.Count > 0)
+            if(names != null)
             {
                 names.Add("TouchpointAnalyticsClientServiceTester");
                 names.Add(TouchpointAnalyticsClientConstants.ServiceExeName.Replace(".exe", ""));

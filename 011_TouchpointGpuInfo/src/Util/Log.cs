@@ -121,6 +121,7 @@ namespace TouchpointGpuInfo.Util
         public static void RemoveFileListener()
         {
             Trace.Listeners.Remove("textWriterTraceListener");
+            fileListener?.Close();
         }
 
         /// <summary>

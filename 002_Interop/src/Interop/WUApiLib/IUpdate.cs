@@ -1,8 +1,8 @@
 /*
  * Declares the update properties the provider reads: title, description, identity, download and
- * install flags, the two download sizes, severity and download priority. Strings are marshalled as
- * BSTR and Identity as an interface. The provider copies each value into a string row keyed by
- * field name.
+ * install flags, the two download sizes, severity, type and download priority. Strings are
+ * marshalled as BSTR and Identity as an interface. The provider copies each value into a string row
+ * keyed by field name.
  */
 using System;
 using global::System.Reflection;
@@ -85,6 +85,16 @@ namespace Interop.WUApiLib
     string MsrcSeverity
     {
       [MethodImpl(MethodImplOptions.InternalCall), DispId(1610743834)] [return: MarshalAs(UnmanagedType.BStr)]
+      get;
+    }
+
+    /// <summary>
+    /// Its enum member name, minus the prefix, becomes the reported type text.
+    /// </summary>
+    [DispId(1610743842)]
+    UpdateType Type
+    {
+      [MethodImpl(MethodImplOptions.InternalCall), DispId(1610743842)]
       get;
     }
 

@@ -1,6 +1,6 @@
 /*
- * Names the two kinds of update. The provider reads only utSoftware, which becomes "Software" once
- * its prefix is stripped.
+ * Names the two kinds of update. The provider reports an update's kind with its prefix stripped:
+ * utSoftware becomes "Software" and utDriver "Driver".
  */
 namespace Interop.WUApiLib
 {

@@ -207,8 +207,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
 	    }
 
         /// <summary>
-        /// Returns null if any exception is thrown during the signature check or fetching, because
-        /// data is only assigned after FetchNewValues completes.
+        /// Returns null, after logging the error, if any exception is thrown during the signature
+        /// check or fetching, because data is only assigned after FetchNewValues completes.
         /// </summary>
         public List<ThermalMonitorDataClass> Run()
 	    {
@@ -228,8 +228,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
 			    }
 			    data = FetchNewValues();
 		    }
-		    catch (Exception)
+		    catch (Exception exception)
 		    {
+				LOG.Error("Error fetching thermal monitor values", exception);
 				return data;
 		    }
 		    return data;

@@ -248,6 +248,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                                 LOG.Debug($"Working Status is 'False' for provider : '{Name}' and Id : '{id}'");
                             }
                         }
+                        processCanReadSempahore.Dispose();
+                        processCanWriteSemaphore.Dispose();
                     }
                 }
             }
@@ -302,11 +304,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
             LOG.Debug("Fetching CPU values");
             List<Commons.Objects.DataClass> cpuDataClasses = new List<Commons.Objects.DataClass>();
             // Command code 0 asks the firmware diagnostics for processor temperatures. A null
-            // reply, which ExecuteCaslThermalDiagnosticCommand returns when CASL is absent, gives
-            // an empty list.
+            // reply, which ExecuteCaslThermalDiagnosticCommand returns when CASL is absent, or an
+            // empty one gives an empty list.
             byte[] temperatures = ThermalCommon.ExecuteCaslThermalDiagnosticCommand(0);
 
-            if (temperatures != null)
+            if (temperatures != null && temperatures.Length != 0)
             {
                 // The first byte is the count and the readings follow it, so names are 1-based: a
                 // reply of {2, 45, 50} gives CPU-1 = 45 and CPU-2 = 50. Because the count is a

@@ -2,9 +2,10 @@
  * Turns crash dump files into driver crash records. Each run builds the path to the bundled parser
  * for the OS bitness, checks that file against a stored hash, and stops if the check fails. It
  * then lists *.dmp files, skips names already in the saved provider state, runs the parser on each
- * remaining dump and deletes that dump. The records go to CollectAndSaveInProviderState together
- * with the names of all dumps seen in this run. _minidumpParserPath is set at the start of
- * CollectNewDataClasses, and ExecutableIsSigned and ParseMinidump both read it.
+ * remaining dump and deletes that dump, also when its parse fails. The records go to
+ * CollectAndSaveInProviderState together with the names of all dumps seen in this run.
+ * _minidumpParserPath is set at the start of CollectNewDataClasses, and ExecutableIsSigned and
+ * ParseMinidump both read it.
  */
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
@@ -80,15 +81,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                     newStateLines.Add(minidumpFile.Name);
                     if (!previousStateLinesList.Contains(minidumpFile.Name))
                     {
-                        DataClasses.DriverCrash.DriverCrashDataClass dataClass = ParseMinidump(minidumpFile);
+                        DataClasses.DriverCrash.DriverCrashDataClass dataClass = null;
+                        try
+                        {
+                            dataClass = ParseMinidump(minidumpFile);
+                        }
+                        catch (Exception e)
+                        {
+                            LOG.Warn("Unable to parse minidump " + minidumpFile.Name, e);
+                        }
 
-                        // A null result adds no record, but the dump is still deleted.
+                        // A null result, or a parse that threw, adds no record, but the dump is
+                        // still deleted, and the records of the other dumps are still saved.
                         if (dataClass != null)
                         {
                             newDataClasses.Add(dataClass);
                         }
-                        // If ParseMinidump throws, the exception leaves this method before this
-                        // delete runs and before any state is saved.
                         minidumpFile.Delete();
                     }
                 }
@@ -128,8 +136,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
         /// <summary>
         /// Runs the parser on one dump and picks fields from its text by line prefix. The crash
         /// code and parameters take the second space-separated token, so a line such as
-        /// "BugCheckParameter1 X" yields "X". The driver comes from the first stack frame lines
-        /// after the call-site header.
+        /// "BugCheckParameter1 X" yields "X", and stay null without such a line. The driver comes
+        /// from the first stack frame lines after the call-site header.
         /// </summary>
         protected virtual DataClasses.DriverCrash.DriverCrashDataClass ParseMinidump(FileInfo minidumpFile)
         {
@@ -159,6 +167,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 // output pipe.
                 minidumpContents = minidumpParserProcess.StandardOutput.ReadToEnd();
                 minidumpParserProcess.WaitForExit();
+                minidumpParserProcess.Dispose();
             }
             // Empty lines are kept, so callSiteIndex + i still counts lines of the output exactly.
             List<string> lines = minidumpContents.Split(new[] { Environment.NewLine }, StringSplitOptions.None).ToList();
@@ -177,18 +186,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
 
             var dataClass = new DataClasses.DriverCrash.DriverCrashDataClass
             {
-                BugCheckCode = lines.Find(line => line.StartsWith("BugCheckCode")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter1 =  lines.Find(line => line.StartsWith("BugCheckParameter1")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter2 =  lines.Find(line => line.StartsWith("BugCheckParameter2")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter3 =  lines.Find(line => line.StartsWith("BugCheckParameter3")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter4 =  lines.Find(line => line.StartsWith("BugCheckParameter4")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckCode = lines.Find(line => line.StartsWith("BugCheckCode"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter1 =  lines.Find(line => line.StartsWith("BugCheckParameter1"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter2 =  lines.Find(line => line.StartsWith("BugCheckParameter2"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter3 =  lines.Find(line => line.StartsWith("BugCheckParameter3"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter4 =  lines.Find(line => line.StartsWith("BugCheckParameter4"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
             };
 
             string debugSessionTimeIdentifier = "Debug session time:";
-            string debugSessionTimeString = lines.Find(line => line.StartsWith(debugSessionTimeIdentifier));
-            // The text from "(UTC" onward is cut off, then the label is removed and the result
-            // trimmed, leaving the day name, month, day, time and year.
-            debugSessionTimeString = debugSessionTimeString.Remove(debugSessionTimeString.IndexOf("(UTC"));
+            // Without the line, the label alone is left, which parses as no time.
+            string debugSessionTimeString = lines.Find(line => line.StartsWith(debugSessionTimeIdentifier)) ?? debugSessionTimeIdentifier;
+            // The text from "(UTC" onward, when present, is cut off, then the label is removed and
+            // the result trimmed, leaving the day name, month, day, time and year.
+            int utcIndex = debugSessionTimeString.IndexOf("(UTC");
+            debugSessionTimeString = utcIndex >= 0 ? debugSessionTimeString.Remove(utcIndex) : debugSessionTimeString;
             debugSessionTimeString = debugSessionTimeString.Remove(0, debugSessionTimeIdentifier.Length).Trim();
 
             // The second pattern has two spaces before d, which matches a single-digit day padded
@@ -267,17 +278,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 catch (Exception e)
                 {
                     // Any exception in the scan, for example an index past the end of lines, falls
-                    // back to the module named on the first line after the header.
+                    // back to the module named on the first line after the header; null when that
+                    // line is missing or names none.
                     LOG.Warn("Error occured while traversing through the dump file - 8 lines module. Error: " + e.InnerException);
                     LogWindowsEventWarning("Error occured while traversing through the dump file - 8 lines module. Error: " + e.InnerException, WindowsEventCodes.DumpFileTraverseError);
-                    callsiteline = lines[callSiteIndex + 1];
-                    driverName = callsiteline.Split(new[] { ':' })[2].Trim().Split(new[] { '+' })[0];
+                    callsiteline = lines.ElementAtOrDefault(callSiteIndex + 1) ?? string.Empty;
+                    driverName = callsiteline.Split(new[] { ':' }).ElementAtOrDefault(2)?.Trim().Split(new[] { '+' })[0];
                 }
 
-                // If the chosen module is nt or an address and the ntoskrnl line was seen,
-                // ntoskrnl is reported with no offset and the version of ntoskrnl.exe in System32,
-                // and the method returns at once.
-                if (driverName.Equals("nt") || driverName.StartsWith("0x") || driverName.StartsWith("fff"))
+                // If no module was chosen, or it is nt or an address, and the ntoskrnl line was
+                // seen, ntoskrnl is reported with no offset and the version of ntoskrnl.exe in
+                // System32, and the method returns at once.
+                if (driverName == null || driverName.Equals("nt") || driverName.StartsWith("0x") || driverName.StartsWith("fff"))
                 {
                     if (driverString != null)
                     {
@@ -292,13 +304,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 }
 
                 // Without that line, the first frame after the header is used as is, even if it
-                // names nt. Here the '+' offset part is read without a guard.
-                if ((driverName.Equals("nt") || driverName.StartsWith("0x") || driverName.StartsWith("fff")) && driverString == null)
+                // names nt; a frame without a module or without a '+' offset leaves that part null.
+                if ((driverName == null || driverName.Equals("nt") || driverName.StartsWith("0x") || driverName.StartsWith("fff")) && driverString == null)
                 {
-                    callsiteline = lines[callSiteIndex + 1];
-                    driverName = callsiteline.Split(new[] {':'})[2].Trim().Split(new[] {'+'})[0];
+                    callsiteline = lines.ElementAtOrDefault(callSiteIndex + 1) ?? string.Empty;
+                    driverName = callsiteline.Split(new[] {':'}).ElementAtOrDefault(2)?.Trim().Split(new[] {'+'})[0];
                     dataClass.CausedByDriver = driverName;
-                    dataClass.CrashOffset = callsiteline.Split(new[] {':'})[2].Trim().Split(new[] {'+'})[1];
+                    dataClass.CrashOffset = callsiteline.Split(new[] {':'}).ElementAtOrDefault(2)?.Trim().Split(new[] {'+'}).ElementAtOrDefault(1);
 
                     string systemDriversFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driverName + ".sys");
                     FileInfo fileInfo1 = new FileInfo(systemDriversFilePath);

@@ -471,6 +471,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.System
                 // non-string values such as DWORDs as text, so the blank check below also covers a
                 // missing value.
                 string val = Convert.ToString(oKey.GetValue(inKeyName));
+                oKey.Dispose();
 
                 if (!string.IsNullOrEmpty(val) && !string.IsNullOrWhiteSpace(val))
                 {

@@ -161,8 +161,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                     // HKEY_USERS\<SID>\..., with system components always included.
                     string path = string.Format("{0}\\{1}", _currentUserSecurityId, _storeAppRegeditKey);
                     GetPackagesInformation(installedApplications, RegistryHive.Users, RegistryView.Default, path, true, _userInstallContext, true);
-                    InvokeProcInfoForWinStoreApps(installedApplications);
-                    _winStoreAppsInstallData.Clear();
+                    try
+                    {
+                        InvokeProcInfoForWinStoreApps(installedApplications);
+                    }
+                    finally
+                    {
+                        // Cleared even when removing the exchange folder throws.
+                        _winStoreAppsInstallData.Clear();
+                    }
                 }
             }
             catch (Exception ex)
@@ -444,8 +451,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             foreach (string child in regeditKeyContent ?? Enumerable.Empty<string>())
             {
                 var applicationRegeditKey = string.Format("{0}\\{1}", uninstallRegeditPath, child);
-                RegistryUtils.OpenRegistry(registryHive, registryView, applicationRegeditKey);
-                SetApplicationAttributes(installedApplications, registryHive, registryView, applicationRegeditKey, includeSystemComponents, isStoreApp, installContext);
+                using (RegistryUtils.OpenRegistry(registryHive, registryView, applicationRegeditKey))
+                {
+                    SetApplicationAttributes(installedApplications, registryHive, registryView, applicationRegeditKey, includeSystemComponents, isStoreApp, installContext);
+                }
                 // Throttles the walk with one pause per subkey, whether or not that subkey
                 // produced an entry.
                 Thread.Sleep(_defaultLoopingIntervalInMillSec);
@@ -617,6 +626,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                 {
                     foreach (var item in subKeys)
                     {
+                        registryKey?.Dispose();
                         registryKey = RegistryUtils.OpenRegistry(RegistryHive.Users, RegistryView.Default, vendorKey + "\\" + item);
                         winAppPublisher = RegistryUtils.ReadValue(registryKey, propertyName);
                         if (!string.IsNullOrEmpty(winAppPublisher))
@@ -785,7 +795,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             try
             {      
                 string date = RegistryUtils.ReadValue(registryKey, propertyName);
-                applicationInstallDate = string.IsNullOrEmpty(date) ? (DateTime?)null : DateTime.ParseExact(date, _dateTimeFormats, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal);               
+                applicationInstallDate = string.IsNullOrEmpty(date) ? (DateTime?)null : DateTime.ParseExact(date, _dateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);               
             }
             catch
             {

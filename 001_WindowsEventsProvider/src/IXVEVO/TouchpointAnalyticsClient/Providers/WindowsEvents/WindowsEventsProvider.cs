@@ -182,8 +182,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsEvents
         }
 
         /// <summary>
-        /// Replaces the first line that begins with channelName, or appends a new one. For "System"
-        /// the line is "System#" followed by endDate in round-trip form. Any exception is
+        /// Replaces the first line that begins with channelName and '#', or appends a new one. For
+        /// "System" the line is "System#" followed by endDate in round-trip form. Any exception is
         /// swallowed.
         /// </summary>
         protected void AddToState(string channelName, DateTime endDate, List<string> statesStore)
@@ -191,7 +191,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsEvents
             try
             {
                 statesStore = statesStore ?? new List<string>();
-                var idx = statesStore.FindIndex(item => item.StartsWith(channelName));
+                var idx = statesStore.FindIndex(item => item.StartsWith(channelName + _stateFileSeparator));
                 if (idx >= 0)
                 {
                     statesStore[idx] = string.Format(_lineFormat, channelName, _stateFileSeparator, endDate.ToString(@"o"));
@@ -267,9 +267,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsEvents
 
         protected virtual bool CheckIfChannelExists(string channelName)
         {
-            // Looks the log up by name. This method is virtual, as is GetDataQuery, so a subclass
-            // can replace channel lookup and querying.
-            return EventLog.Exists(channelName);
+            // Looks the channel up by name among all event channels, classic logs and the
+            // operational and analytic ones alike. This method is virtual, as is GetDataQuery, so a
+            // subclass can replace channel lookup and querying.
+            return EventLogSession.GlobalSession.GetLogNames().Contains(channelName, StringComparer.OrdinalIgnoreCase);
         }
 
         protected virtual ProviderDataQuery GetDataQuery(EventFilterOption config)

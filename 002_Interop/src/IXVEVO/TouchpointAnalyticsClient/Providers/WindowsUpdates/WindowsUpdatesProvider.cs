@@ -56,8 +56,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 {
                     windowsUpdates = GetWindowsUpdates();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
+                    LOG.Warn("Error getting Windows updates", exception);
                 }
             });
             // A background thread does not keep the process alive, so a hung COM query cannot
@@ -66,16 +67,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             windowsUpdateThread.Start();
             // Waits at most three minutes and returns as soon as the thread finishes.
             windowsUpdateThread.Join(TimeSpan.FromMinutes(3));
-            // Any state other than Stopped counts as a timeout. The method then logs a warning and
-            // returns, so CollectOnlyNewDataclasses is not called and the state file is not passed
-            // on in this run.
-            if (windowsUpdateThread.ThreadState != global::System.Threading.ThreadState.Stopped)
+            // A thread still alive after the wait counts as a timeout. The method then logs a
+            // warning and returns, so CollectOnlyNewDataclasses is not called and the state file is
+            // not passed on in this run.
+            if (windowsUpdateThread.IsAlive)
             {
                 windowsUpdateThread.Abort();
 
                 string unexpectedValue = "Unable to get WindowsUpdate information in able time";
                 LOG.Warn(unexpectedValue);
                 EventLogUtils.WriteEntryInEvents(unexpectedValue, EventLogEntryType.Warning, WindowsEventCodes.WindowsUpdatesTimeOut);
+                return;
+            }
+            // The worker failed before it had a list; the state file is left as it is.
+            if (windowsUpdates == null)
+            {
                 return;
             }
 
@@ -160,9 +166,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                         // A value with no named member prints as digits, for example "5", and
                         // Substring(2) then throws, so that row is skipped.
                         row["DownloadPriority"] = update.DownloadPriority.ToString().Substring(2);
-                        // The text is built from the constant utSoftware, so it is always
-                        // "Software", whatever the update is.
-                        row["Type"] = UpdateType.utSoftware.ToString().Substring(2);
+                        // Substring(2) strips the prefix here too: utDriver gives "Driver".
+                        row["Type"] = update.Type.ToString().Substring(2);
                         // Installed takes precedence: an installed update reads "Installed"
                         // whatever IsDownloaded says. Otherwise it is "Downloaded" or "Not
                         // Downloaded".

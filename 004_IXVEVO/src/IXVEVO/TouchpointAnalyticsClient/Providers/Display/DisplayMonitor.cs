@@ -204,7 +204,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
             LOG.Debug(@"Trying get data from EDID");
             if (!DisplayCommon.TryEdid(displayDataClass, false))
             {
-                GetDataClassFromWmi(displayDataClass);
+                GetDataClassFromWmi(ref displayDataClass);
                 if (displayDataClass == null)
                 {
                     // trying a new way....
@@ -258,10 +258,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
         }
 
         /// <summary>
-        /// Fetch DisplayDataClass from WMI data
+        /// Fetch DisplayDataClass from WMI data; mdc becomes null when WMI gives no desktop monitor or fails
         /// </summary>
         /// <param name="mdc">DisplayDataClass</param>
-        private void GetDataClassFromWmi(DisplayDataClass mdc)
+        private void GetDataClassFromWmi(ref DisplayDataClass mdc)
         {
             string deviceId = mdc.DisplayName;
             try
@@ -273,8 +273,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
                 if (GetDataFromDesktopMonitorWMI(mdc, deviceId) && mdc != null)
                 {
                     LOG.Debug(@"monitorID wmi");
-                    GetDataFromMonitorID(mdc, deviceId);
+                    GetDataFromMonitorID(ref mdc, deviceId);
                     GetDataFromConnectionParamWMI(mdc);
+                }
+                else
+                {
+                    mdc = null;
                 }
             }
             catch (Exception e)
@@ -323,7 +327,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
         /// </summary>
         /// <param name="mdc">Display data class</param>
         /// <param name="pnpDeviceId">the pnp device id</param>
-        private void GetDataFromMonitorID(DisplayDataClass mdc, string pnpDeviceId)
+        private void GetDataFromMonitorID(ref DisplayDataClass mdc, string pnpDeviceId)
         {
             try
             {
@@ -352,8 +356,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LOG.Warn(@"Monitor ID wmi failure " + e.Message);
                 mdc = null;
             }
             LOG.Debug($@"collection monitorID wmi - end [{mdc != null}]");

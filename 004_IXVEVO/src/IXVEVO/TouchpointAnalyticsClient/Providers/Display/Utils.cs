@@ -94,7 +94,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
         };
 
         /// <summary>
-        /// Codes missing from the table, such as 7, give "Unknown".
+        /// Codes missing from the table, such as 7, and a null code give "Unknown".
         /// </summary>
         internal static string GetVideoOutputTechnology(uint? value)
         {
@@ -102,7 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
             {
                 return VideoOutputTechnology[value];
             }
-            catch (KeyNotFoundException)
+            catch (Exception exception) when (exception is KeyNotFoundException || exception is ArgumentNullException)
             {
                 return "Unknown";
             }
