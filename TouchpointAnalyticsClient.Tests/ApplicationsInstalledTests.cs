@@ -1,5 +1,5 @@
 /*
- * Installed applications (part 003): Uninstall entries of the machine and of the interactive user
+ * Installed applications: Uninstall entries of the machine and of the interactive user
  * in Mono's registry (a temporary store through MONO_REGISTRY_PATH when none is set), turned into
  * 7.25 records and reported missing once removed; store packages of the user with names resolved
  * through the request file and the shlwapi stand-in.

@@ -1,5 +1,5 @@
 /*
- * Display (part 004): a DisplayProvider pass over the WMI stand-in with an EDID block in Mono's
+ * Display: a DisplayProvider pass over the WMI stand-in with an EDID block in Mono's
  * registry (a temporary store through MONO_REGISTRY_PATH when none is set), DisplayMonitor's
  * entries for a monitor plugged and unplugged through the PnP entity watcher, and the merge of the
  * snapshot with those entries on a second pass.

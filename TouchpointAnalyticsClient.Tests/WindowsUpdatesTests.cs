@@ -1,5 +1,5 @@
 /*
- * WindowsUpdates (part 002): the provider asks the update agent (stand-in over WUA_UPDATES_FILE)
+ * WindowsUpdates: the provider asks the update agent (stand-in over WUA_UPDATES_FILE)
  * with its own criteria and hands on only records not already in its state.
  */
 using System;
