@@ -40,10 +40,10 @@ namespace TouchpointGpuInfo.Handler
 
             _graphicsMonitorHandler = graphicsMonitorHandler;
             _deviceIds = deviceIds;
-            _runningNamePipeServer = GetRunnungNamePipeServer();
+            _runningNamePipeServer = GetRunningNamePipeServers();
         }
 
-        private string[] GetRunnungNamePipeServer()
+        private string[] GetRunningNamePipeServers()
         {
             var names = new List<string>();
             if(names != null)

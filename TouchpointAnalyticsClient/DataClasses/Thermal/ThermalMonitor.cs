@@ -248,7 +248,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
 		    }
 		}
 
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector)
         {
         }
 

@@ -74,7 +74,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Biosphere
                     if (mostRecentOldEntry == null || mostRecentOldEntry < entry.Timestamp)
                     {
                         // A null timestamp becomes the earliest DateTime value in the record.
-                        BiosphereDataClass sessionDataClass = new BiosphereDataClass()
+                        BiosphereDataClass entryDataClass = new BiosphereDataClass()
                         {
                             MessageNumber = entry.MsgNum,                                   // 1
                             DateTimeAccuracy = entry.TimestampAccuracy,                     // 2
@@ -82,9 +82,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Biosphere
                             SystemState = entry.SystemState,                                // 3
                             Source = entry.Source,                                          // 4
                             BSEventID = entry.EventID,                                      // 5
-                            DateTime = entry.Timestamp ?? new DateTime(1, 1, 1, 0, 0, 0),   // General time
+                            DateTime = entry.Timestamp ?? DateTime.MinValue,               // General time
                         };
-                        dataClasses.Add(sessionDataClass);
+                        dataClasses.Add(entryDataClass);
                     }
 
                     // Save most recent timestamp

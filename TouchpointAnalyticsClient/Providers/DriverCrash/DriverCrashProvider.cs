@@ -44,7 +44,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
         public override Type DataClassType { get { return typeof(DataClasses.DriverCrash.DriverCrashDataClass); } }
         public override WindowsEventCodes DefaultErrorCode { get { return WindowsEventCodes.DriverCrashProviderError; } }
 
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile,IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile,IDataClassCollector dataClassCollector)
         {
 
             // Environment.Is64BitOperatingSystem reports the bitness of the OS, not of this
@@ -102,7 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 }
 
                 // The newline-joined names replace the previous state along with the new records.
-                CollectAndSaveInProviderState(newDataClasses, providerStateFile, dataClassColector, string.Join(Environment.NewLine, newStateLines));
+                CollectAndSaveInProviderState(newDataClasses, providerStateFile, dataClassCollector, string.Join(Environment.NewLine, newStateLines));
             }
         }
 
@@ -204,11 +204,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
 
             // The second pattern has two spaces before d, which matches a single-digit day padded
             // with an extra space. AssumeLocal treats the parsed time as local time.
-            if (!DateTime.TryParseExact(debugSessionTimeString, "ddd MMM d HH':'mm':'ss'.'FFF yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dateTimeTryParse))
-                if (!DateTime.TryParseExact(debugSessionTimeString, "ddd MMM  d HH':'mm':'ss'.'FFF yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out dateTimeTryParse))
-                    dateTimeTryParse = minidumpFile.LastWriteTime;
+            if (!DateTime.TryParseExact(debugSessionTimeString, "ddd MMM d HH':'mm':'ss'.'FFF yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime crashTime))
+                if (!DateTime.TryParseExact(debugSessionTimeString, "ddd MMM  d HH':'mm':'ss'.'FFF yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out crashTime))
+                    crashTime = minidumpFile.LastWriteTime;
 
-            dataClass.DateTime = dateTimeTryParse;
+            dataClass.DateTime = crashTime;
 
             int callSiteIndex = lines.FindIndex(line => line == "RetAddr           : Args to Child                                                           : Call Site");
             int linesToRead = 8;
@@ -252,7 +252,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                                 // The version lookup tries System32\drivers first and then
                                 // System32 itself. Any exception also sets "Driver Not Found".
                                 string systemDriversFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driverName + ".sys");
-                                    FileInfo fileInfo1 = new FileInfo(systemDriversFilePath);
                                     dataClass.DriverVersion = File.Exists(systemDriversFilePath) ? FileVersionInfo.GetVersionInfo(systemDriversFilePath).FileVersion : "Driver Not Found";
 
                                     if (dataClass.DriverVersion.Equals("Driver Not Found"))
@@ -260,7 +259,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                                         LOG.Debug("Trying to find the .sys file in the parent folder as it has not found in Driver folder.");
                                         string systemDriversFilePath2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
                                             driverName + ".sys");
-                                        FileInfo fileInfo2 = new FileInfo(systemDriversFilePath2);
                                         dataClass.DriverVersion = File.Exists(systemDriversFilePath2) ? FileVersionInfo.GetVersionInfo(systemDriversFilePath2).FileVersion : "Driver Not Found";
                                     }
 
@@ -297,7 +295,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                         dataClass.CrashOffset = null;
 
                     string systemDriversFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), driverString + ".exe");
-                        FileInfo fileInfo1 = new FileInfo(systemDriversFilePath);
                         dataClass.DriverVersion = File.Exists(systemDriversFilePath) ? FileVersionInfo.GetVersionInfo(systemDriversFilePath).FileVersion : "Driver Not Found";
                         return dataClass;
                     }
@@ -313,7 +310,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                     dataClass.CrashOffset = callsiteline.Split(new[] {':'}).ElementAtOrDefault(2)?.Trim().Split(new[] {'+'}).ElementAtOrDefault(1);
 
                     string systemDriversFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driverName + ".sys");
-                    FileInfo fileInfo1 = new FileInfo(systemDriversFilePath);
                     dataClass.DriverVersion = File.Exists(systemDriversFilePath) ? FileVersionInfo.GetVersionInfo(systemDriversFilePath).FileVersion : "Driver Not Found";
                 }
             }

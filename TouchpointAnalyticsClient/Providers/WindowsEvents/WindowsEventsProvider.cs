@@ -213,9 +213,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsEvents
         /// Passes the helper the current _newState and '#', so it sees both the loaded lines and
         /// any updated earlier in this pass.
         /// </summary>
-        protected DateTime? ReadLastDate(string eventType)
+        protected DateTime? ReadLastDate(string channelName)
         {
-            return _helper.ReadLastDate(eventType, _newState, _stateFileSeparator);
+            return _helper.ReadLastDate(channelName, _newState, _stateFileSeparator);
         }
 
         void CollectFromWindowsEventFile(IDataClassCollector collector, EventFilterOption config, DateTime startDate, DateTime endDate)

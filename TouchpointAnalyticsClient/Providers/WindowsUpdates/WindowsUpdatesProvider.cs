@@ -74,9 +74,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             {
                 windowsUpdateThread.Abort();
 
-                string unexpectedValue = "Unable to get WindowsUpdate information in able time";
-                LOG.Warn(unexpectedValue);
-                EventLogUtils.WriteEntryInEvents(unexpectedValue, EventLogEntryType.Warning, WindowsEventCodes.WindowsUpdatesTimeOut);
+                string timeoutMessage = "Unable to get WindowsUpdate information in able time";
+                LOG.Warn(timeoutMessage);
+                EventLogUtils.WriteEntryInEvents(timeoutMessage, EventLogEntryType.Warning, WindowsEventCodes.WindowsUpdatesTimeOut);
                 return;
             }
             // The worker failed before it had a list; the state file is left as it is.
@@ -109,8 +109,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                     // The sizes were stored as text by GetWindowsUpdates and are parsed back here.
                     // A missing key or a parse error goes to the catch below and drops only this
                     // update.
-                    dataClass.MinDownloadSize = decimal.Parse(update["MinDownloadSize"].ToString());
-                    dataClass.MaxDownloadSize = decimal.Parse(update["MaxDownloadSize"].ToString());
+                    dataClass.MinDownloadSize = decimal.Parse(update["MinDownloadSize"]);
+                    dataClass.MaxDownloadSize = decimal.Parse(update["MaxDownloadSize"]);
                     dataClass.Severity = update["Severity"];
                     // The stamp is the time of collection, not the time of install.
                     dataClass.DateTime = DateTime.Now;

@@ -80,7 +80,7 @@ namespace WindowsEventsProvider.Utils
             FileInfo fileInfo = null;
             // Counts records handed to the collector; it is both the cap compared with
             // MaxThreshhold and the return value.
-            var sizeInMb = 0;
+            var collectedCount = 0;
 
             try
             {
@@ -99,17 +99,17 @@ namespace WindowsEventsProvider.Utils
                     {
                         // Walking from the end means a cap of 100 over a 250-line file collects
                         // only the last 100 lines; a cap of 0 collects none.
-                        for (int lineCount = logContent.Length - 1; lineCount >= 0; lineCount--)
+                        for (int lineIndex = logContent.Length - 1; lineIndex >= 0; lineIndex--)
                         {
-                            if (sizeInMb >= _diagModel.MaxThreshhold)
+                            if (collectedCount >= _diagModel.MaxThreshhold)
                             {
                                 break;
                             }
                             wdc = new WindowsEventsDataClass();
-                            if (StreamLogContentParser(wdc, logContent[lineCount]))
+                            if (StreamLogContentParser(wdc, logContent[lineIndex]))
                             {
                                 _collector.Collect(_provider, wdc, true);
-                                sizeInMb++;
+                                collectedCount++;
                             }
                             // Sleeps after every line read, so a pass takes at least that many
                             // lines times SleepInMillisec.
@@ -132,7 +132,7 @@ namespace WindowsEventsProvider.Utils
                 LOG.Debug(logmessage);
             }
 
-            return sizeInMb;
+            return collectedCount;
 
         }
 
@@ -154,7 +154,7 @@ namespace WindowsEventsProvider.Utils
                 {
                     wdc.DateTime = DateTime.Now;
                 }
-                wdc.Level = SetLevel(content.ElementAtOrDefault(2)?.Trim()).GetHashCode();
+                wdc.Level = ParseLevel(content.ElementAtOrDefault(2)?.Trim()).GetHashCode();
                 wdc.Message = FormatMessage(logData);
                 // ProviderName comes from the diagnostic settings; EventInfo's provider name
                 // appears only in the message header.
@@ -169,7 +169,7 @@ namespace WindowsEventsProvider.Utils
         /// Matches case-insensitively, so "warning" gives warn. Anything else, including null and
         /// "WARN", maps to dbg.
         /// </summary>
-        private LogLevelEnum SetLevel(string levelName)
+        private LogLevelEnum ParseLevel(string levelName)
         {
             var level = LogLevelEnum.dbg;
             switch (levelName?.ToUpper())
@@ -228,7 +228,7 @@ namespace WindowsEventsProvider.Utils
                                     break;
                                 }
 
-                                if (FileSizeConvertor.ConvertByteToMB(fileInfo.Length) <= Convert.ToInt32(size))
+                                if (FileSizeConvertor.ConvertByteToMB(fileInfo.Length) <= size)
                                 {
                                     break;
                                 }

@@ -88,19 +88,19 @@ namespace WindowsEventsProvider.Utils
 
         /// <summary>
         /// Expects lines shaped as key, separator, date, and uses the first line whose trimmed key
-        /// equals eventType. With eventType "Application", the line "Application#&lt;date&gt;"
-        /// returns that date parsed. Null or empty eventType, no matching line, or text
+        /// equals channelName. With channelName "Application", the line "Application#&lt;date&gt;"
+        /// returns that date parsed. Null or empty channelName, no matching line, or text
         /// DateTime.Parse rejects all give null.
         /// </summary>
-        public DateTime? ReadLastDate(string eventType, List<string> fileLines, char separator = '#')
+        public DateTime? ReadLastDate(string channelName, List<string> fileLines, char separator = '#')
         {
             string lastRetrieval = null;
-            if (!string.IsNullOrEmpty(eventType))
+            if (!string.IsNullOrEmpty(channelName))
             {
                 foreach (var fileLine in fileLines ?? Enumerable.Empty<string>())
                 {
                     var lastEntries = fileLine.Split(separator);
-                    if (lastEntries[0].Trim().Equals(eventType))
+                    if (lastEntries[0].Trim().Equals(channelName))
                     {
                         lastRetrieval = lastEntries[1];
                         break;
@@ -240,12 +240,12 @@ namespace WindowsEventsProvider.Utils
                     if (allFile != null && allFile.Length > 0)
                     {
                         // Files are sorted by last write time so that the first one written at or
-                        // after the event is chosen; if there is none, data is null and the helper
+                        // after the event is chosen; if there is none, streamLogFile is null and the helper
                         // is still queued with it.
-                        var diags = allFile.OrderBy(item => item.LastWriteTime);
-                        var data = diags.Where(item => item.LastWriteTime >= eventDateTime).FirstOrDefault();
+                        var filesByWriteTime = allFile.OrderBy(item => item.LastWriteTime);
+                        var streamLogFile = filesByWriteTime.Where(item => item.LastWriteTime >= eventDateTime).FirstOrDefault();
 
-                        var tmLog = new HPDaaSLogHelper(collector, provider, diagModel, data, tmProviderName, channel);
+                        var tmLog = new HPDaaSLogHelper(collector, provider, diagModel, streamLogFile, tmProviderName, channel);
                         // This flag sends the entry to CollectTMEventsFromApplicationLog in
                         // CollectCrashEvent.
                         tmLog.IsSourceApplicationError = true;
