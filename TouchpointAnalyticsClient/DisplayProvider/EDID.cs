@@ -28,10 +28,10 @@ namespace DisplayProvider
         /// The base block holds four 18-byte descriptors at offsets 54, 72, 90 and 108. Each one
         /// starts with a 5-byte header followed by 13 data bytes.
         /// </summary>
-        private const int DISCRIPTORSTARTINDEX = 54;
-        private const int DISCRIPTORBLOCKLENGTH = 18;
-        private const int DISCRIPTORHEADERLENGTH = 5;
-        private const int DISCRIPTORDATALENGTH = 13;
+        private const int DESCRIPTORSTARTINDEX = 54;
+        private const int DESCRIPTORBLOCKLENGTH = 18;
+        private const int DESCRIPTORHEADERLENGTH = 5;
+        private const int DESCRIPTORDATALENGTH = 13;
 
         private string _displayName;
         private string _serialnumber;
@@ -71,7 +71,7 @@ namespace DisplayProvider
             // null, and their properties return empty strings.
             if (IsValidEDID)
             {
-                DiscriptorEnumerator();
+                DescriptorEnumerator();
             }
         }
 
@@ -262,20 +262,20 @@ namespace DisplayProvider
         /// <summary>
         /// Start prooccessing the edid descriptors.
         /// </summary>
-        private void DiscriptorEnumerator()
+        private void DescriptorEnumerator()
         {
             // For a 128-byte EDID the bound is 110, so offsets 54, 72, 90 and 108 are read. A
             // later descriptor of the same kind overwrites an earlier one.
-            for (int offSet = DISCRIPTORSTARTINDEX; offSet < _edid.Length - DISCRIPTORBLOCKLENGTH; offSet += DISCRIPTORBLOCKLENGTH)
+            for (int offSet = DESCRIPTORSTARTINDEX; offSet < _edid.Length - DESCRIPTORBLOCKLENGTH; offSet += DESCRIPTORBLOCKLENGTH)
             {
-                byte[] types = ReadBytes(offSet, 5);
+                byte[] types = ReadBytes(offSet, DESCRIPTORHEADERLENGTH);
                 if (types.SequenceEqual(SERIALNUMBERHEADER))
                 {
-                    _serialnumber = GetASCIIString(ReadBytes(offSet + DISCRIPTORHEADERLENGTH, DISCRIPTORDATALENGTH));
+                    _serialnumber = GetASCIIString(ReadBytes(offSet + DESCRIPTORHEADERLENGTH, DESCRIPTORDATALENGTH));
                 }
                 else if (types.SequenceEqual(DISPLAYNAMEHEADER))
                 {
-                    _displayName = GetASCIIString(ReadBytes(offSet + DISCRIPTORHEADERLENGTH, DISCRIPTORDATALENGTH));
+                    _displayName = GetASCIIString(ReadBytes(offSet + DESCRIPTORHEADERLENGTH, DESCRIPTORDATALENGTH));
                 }
             }
         }
@@ -332,25 +332,25 @@ namespace DisplayProvider
             // that the eight-byte assembly below can index freely.
             var bytes = this.ReadBytes(bytesOffset, (int)Math.Ceiling((double)bitCounts / 8));
             Array.Resize(ref bytes, 8);
-            uint nodeone = bytes[0] | ((uint)bytes[1] << 8) | ((uint)bytes[2] << 16) | ((uint)bytes[3] << 24);
+            uint lowBits = bytes[0] | ((uint)bytes[1] << 8) | ((uint)bytes[2] << 16) | ((uint)bytes[3] << 24);
             // The bytes are joined little-endian into one 64-bit value, with byte 0 in the lowest
             // bits.
-            ulong nodetwo = ((ulong)(uint)(bytes[4] | (bytes[5] << 8) | (bytes[6] << 16) | (bytes[7] << 24)) << 32) | nodeone;
+            ulong value = ((ulong)(uint)(bytes[4] | (bytes[5] << 8) | (bytes[6] << 16) | (bytes[7] << 24)) << 32) | lowBits;
 
             /* Shift right to drop the bits before the offset. */
             if (bitsOffset > 0)
             {
-                nodetwo >>= bitsOffset;
+                value >>= bitsOffset;
             }
 
             /* Number of high bits to clear above the requested bit count */
             bitCounts = 64 - bitCounts;
             /* This is known as bit fiddling */
-            nodetwo =  nodetwo << bitCounts >> bitCounts;
+            value =  value << bitCounts >> bitCounts;
 
             // The left-then-right shift by 64 minus the bit count clears every higher bit.
             // ReadInt(8, 0, 16) shifts by 48 and keeps only bytes 8 and 9.
-            return nodetwo;
+            return value;
         }
     }
 }

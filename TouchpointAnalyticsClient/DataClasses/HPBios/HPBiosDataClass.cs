@@ -166,44 +166,44 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.HPBios
         {
             unchecked
             {
-                var hashCode = GetValue(SecUUID);
-                hashCode = (hashCode * 397) ^ GetValue(SecFB);
-                hashCode = (hashCode * 397) ^ GetValue(SecBuildID);
-                hashCode = (hashCode * 397) ^ GetValue(RunPowMgmt);
-                hashCode = (hashCode * 397) ^ GetValue(IdlPowSvngs);
-                hashCode = (hashCode * 397) ^ GetValue(PS2MsWakeup);
-                hashCode = (hashCode * 397) ^ GetValue(SlpStBlnkRts);
-                hashCode = (hashCode * 397) ^ GetValue(S5MaxPowSav);
-                hashCode = (hashCode * 397) ^ GetValue(SATAPowMgmt);
-                hashCode = (hashCode * 397) ^ GetValue(Multiprocessor);
-                hashCode = (hashCode * 397) ^ GetValue(Hyperthreading);
-                hashCode = (hashCode * 397) ^ GetValue(IntgVideo);
-                hashCode = (hashCode * 397) ^ GetValue(TurboMode);
-                hashCode = (hashCode * 397) ^ GetValue(VTx);
-                hashCode = (hashCode * 397) ^ GetValue(ChasisSN);
-                hashCode = (hashCode * 397) ^ GetValue(FamilyName);
-                hashCode = (hashCode * 397) ^ GetValue(MEFWVer);
-                hashCode = (hashCode * 397) ^ GetValue(MEMgmtMd);
-                hashCode = (hashCode * 397) ^ GetValue(AstTrackNo);
+                var hashCode = GetStringHash(SecUUID);
+                hashCode = (hashCode * 397) ^ GetStringHash(SecFB);
+                hashCode = (hashCode * 397) ^ GetStringHash(SecBuildID);
+                hashCode = (hashCode * 397) ^ GetStringHash(RunPowMgmt);
+                hashCode = (hashCode * 397) ^ GetStringHash(IdlPowSvngs);
+                hashCode = (hashCode * 397) ^ GetStringHash(PS2MsWakeup);
+                hashCode = (hashCode * 397) ^ GetStringHash(SlpStBlnkRts);
+                hashCode = (hashCode * 397) ^ GetStringHash(S5MaxPowSav);
+                hashCode = (hashCode * 397) ^ GetStringHash(SATAPowMgmt);
+                hashCode = (hashCode * 397) ^ GetStringHash(Multiprocessor);
+                hashCode = (hashCode * 397) ^ GetStringHash(Hyperthreading);
+                hashCode = (hashCode * 397) ^ GetStringHash(IntgVideo);
+                hashCode = (hashCode * 397) ^ GetStringHash(TurboMode);
+                hashCode = (hashCode * 397) ^ GetStringHash(VTx);
+                hashCode = (hashCode * 397) ^ GetStringHash(ChasisSN);
+                hashCode = (hashCode * 397) ^ GetStringHash(FamilyName);
+                hashCode = (hashCode * 397) ^ GetStringHash(MEFWVer);
+                hashCode = (hashCode * 397) ^ GetStringHash(MEMgmtMd);
+                hashCode = (hashCode * 397) ^ GetStringHash(AstTrackNo);
                 hashCode = (hashCode * 397) ^ BIOSAPS;
                 hashCode = (hashCode * 397) ^ POSTPS;
-                hashCode = (hashCode * 397) ^ GetValue(RBIOSDGU);
-                hashCode = (hashCode * 397) ^ GetValue(FASTBOOT);
-                hashCode = (hashCode * 397) ^ GetValue(USBSBoot);
-                hashCode = (hashCode * 397) ^ GetValue(NetPXEBoot);
-                hashCode = (hashCode * 397) ^ GetValue(LBO);
-                hashCode = (hashCode * 397) ^ GetValue(UEFIBO);
-                hashCode = (hashCode * 397) ^ GetValue(SSBIOSSP);
-                hashCode = (hashCode * 397) ^ GetValue(EHPFIPD);
-                hashCode = (hashCode * 397) ^ GetValue(SSSEP);
-                hashCode = (hashCode * 397) ^ GetValue(VTD);
-                hashCode = (hashCode * 397) ^ GetValue(FASTCHARGE);
-                hashCode = (hashCode * 397) ^ GetValue(DPTF);
+                hashCode = (hashCode * 397) ^ GetStringHash(RBIOSDGU);
+                hashCode = (hashCode * 397) ^ GetStringHash(FASTBOOT);
+                hashCode = (hashCode * 397) ^ GetStringHash(USBSBoot);
+                hashCode = (hashCode * 397) ^ GetStringHash(NetPXEBoot);
+                hashCode = (hashCode * 397) ^ GetStringHash(LBO);
+                hashCode = (hashCode * 397) ^ GetStringHash(UEFIBO);
+                hashCode = (hashCode * 397) ^ GetStringHash(SSBIOSSP);
+                hashCode = (hashCode * 397) ^ GetStringHash(EHPFIPD);
+                hashCode = (hashCode * 397) ^ GetStringHash(SSSEP);
+                hashCode = (hashCode * 397) ^ GetStringHash(VTD);
+                hashCode = (hashCode * 397) ^ GetStringHash(FASTCHARGE);
+                hashCode = (hashCode * 397) ^ GetStringHash(DPTF);
                 hashCode = (hashCode * 397) ^ VMS;
-                hashCode = (hashCode * 397) ^ GetValue(BHM);
-                hashCode = (hashCode * 397) ^ GetValue(LANWLANswitching);
-                hashCode = (hashCode * 397) ^ GetValue(LANWWANswitching);
-                hashCode = (hashCode * 397) ^ GetValue(Version);
+                hashCode = (hashCode * 397) ^ GetStringHash(BHM);
+                hashCode = (hashCode * 397) ^ GetStringHash(LANWLANswitching);
+                hashCode = (hashCode * 397) ^ GetStringHash(LANWWANswitching);
+                hashCode = (hashCode * 397) ^ GetStringHash(Version);
                 return hashCode;
             }
         }
@@ -213,7 +213,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.HPBios
         /// strings use their own hash code. Because "" and null already differ in Equals, sharing a
         /// hash is allowed.
         /// </summary>
-        private int GetValue(string input)
+        private int GetStringHash(string input)
         {
             if (string.IsNullOrEmpty(input))
                 return 0;

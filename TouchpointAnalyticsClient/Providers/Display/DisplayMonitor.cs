@@ -158,7 +158,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
 
         private void TrySaveEntry(PnPEntityModel message, DisplayDataClass classToSave)
         {
-            var saved = DisplayCommon.SaveRTEntry(message.EventType, ((MonitorModel)message).EventTime, classToSave);
+            var saved = DisplayCommon.SaveRTEntry(message.EventType, message.EventTime, classToSave);
             // Only accepted entries whose Detected value is "detected" are kept, so removals and
             // rejected saves never enter the captured list.
             if (saved && classToSave.Detected == @"detected")
@@ -386,7 +386,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
                     string monitorType = searcher.ReadString(@"MonitorType");
                     // Rows that report the generic default monitor type, in any letter case, are
                     // skipped without touching the record.
-                    if (!@"default monitor".Equals(monitorType.ToLower()))
+                    if (!DisplayCommon.INVALID_MONITORTYPE.Equals(monitorType.ToLower()))
                     {
                         mdc.DeviceID = searcher.ReadString(@"DeviceID");
                         mdc.MonitorType = monitorType;

@@ -81,7 +81,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display
             LOG.Info(@"getting persisted entries");
             List<DisplayDataClass> list = new List<DisplayDataClass>();
 
-            PnPMonitorHelper helper = new PnPMonitorHelper(((ProviderLogInfoUtils)this).Name, @"yyyyMMdd");
+            PnPMonitorHelper helper = new PnPMonitorHelper(Name, @"yyyyMMdd");
             // A null result from GetEntries becomes an empty sequence, so the loop below needs no
             // null check.
             IEnumerable<string> csvEntries = helper.GetEntries(true) ?? Enumerable.Empty<string>();

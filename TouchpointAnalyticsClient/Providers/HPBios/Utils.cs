@@ -73,11 +73,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.HPBios
 
             try
             {
-                var idx = data.Where(x => x.Name.Equals(attribute)).FirstOrDefault();
-                if (idx == null)
+                var setting = data.Where(x => x.Name.Equals(attribute)).FirstOrDefault();
+                if (setting == null)
                     return null;
 
-                value = idx.Value;
+                value = setting.Value;
             }
             catch (Exception)
             {

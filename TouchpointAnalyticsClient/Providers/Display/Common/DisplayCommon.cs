@@ -441,11 +441,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display.Common
 
             var events = new PnPMonitorHelper(Name, "yyyyMMdd").GetEntries(forCollection);
 
-            foreach (var dataClass in events ?? Enumerable.Empty<string>())
+            foreach (var json in events ?? Enumerable.Empty<string>())
             {
                 try
                 {
-                    var item = JsonConvert.DeserializeObject<DisplayDataClass>(dataClass);
+                    var item = JsonConvert.DeserializeObject<DisplayDataClass>(json);
                     ret.Add(item);
                 }
                 catch (Exception ex)
@@ -463,15 +463,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Display.Common
         /// Overwrites Detected and DateTime on the passed object itself before serializing it.
         /// Returns false for a null object or when serialization gives an empty string.
         /// </summary>
-        public static bool SaveRTEntry(string eventType, DateTime eventDatetime, DisplayDataClass _dataclass)
+        public static bool SaveRTEntry(string eventType, DateTime eventDatetime, DisplayDataClass dataClass)
         {
             var itemAdded = false;
-            if (_dataclass != null)
+            if (dataClass != null)
             {
                 LOG.Debug("found success; adding entry");
-                _dataclass.Detected = eventType;
-                _dataclass.DateTime = eventDatetime;
-                var save = DataclassToSave(_dataclass);
+                dataClass.Detected = eventType;
+                dataClass.DateTime = eventDatetime;
+                var save = DataclassToSave(dataClass);
                 if (!string.IsNullOrEmpty(save))
                 {
                     _filehelper?.SaveEntry(save);
