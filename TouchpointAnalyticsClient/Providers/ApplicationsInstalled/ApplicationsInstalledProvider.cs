@@ -43,12 +43,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.ApplicationsInstalled
         public override void CollectNewDataClasses(ProviderStateFile providerStateFile,
             IDataClassCollector dataClassCollector)
         {
-            List<ApplicationsInstalledDataClass> comAps = null;
+            List<ApplicationsInstalledDataClass> installedApplications = null;
             try
             {
-                // If this throws, comAps stays null, so even packages found before the failure are
-                // dropped.
-                comAps = CollectApplicationsInstalled();
+                // If this throws, installedApplications stays null, so even packages found before
+                // the failure are dropped.
+                installedApplications = CollectApplicationsInstalled();
             }
             catch (Exception ex)
             {
@@ -58,21 +58,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.ApplicationsInstalled
             }
             finally
             {
-                if (comAps != null)
+                if (installedApplications != null)
                 {
                     // Keeps the first entry for each Name, Vendor and Version; GroupBy keeps
                     // source order, so a Store entry beats a per-user one, and a per-user one
                     // beats a machine-wide one with the same three values.
-                    comAps=comAps.GroupBy(item => new { item.Name, item.Vendor, item.Version }).Select(item => item.First()).ToList();
+                    installedApplications=installedApplications.GroupBy(item => new { item.Name, item.Vendor, item.Version }).Select(item => item.First()).ToList();
                 }
                 else
                 {
-                    comAps = new List<ApplicationsInstalledDataClass>();
+                    installedApplications = new List<ApplicationsInstalledDataClass>();
                 }
                
                 
             }
-            CollectCurrentAndMissingDataClasses(comAps, providerStateFile, dataClassCollector);
+            CollectCurrentAndMissingDataClasses(installedApplications, providerStateFile, dataClassCollector);
         }
 
         /// <summary>
@@ -80,21 +80,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.ApplicationsInstalled
         /// </summary>
         public virtual List<ApplicationsInstalledDataClass> CollectApplicationsInstalled()
         {
-            var InfoCollection = default(List<ApplicationsInstalledDataClass>);
+            var installedApplications = default(List<ApplicationsInstalledDataClass>);
             try
             {
-                InfoCollection = new List<ApplicationsInstalledDataClass>();
+                installedApplications = new List<ApplicationsInstalledDataClass>();
                 _packageManager = new SoftwarePackageManager();
-                _packageManager.FindStorePackages(InfoCollection);
-                _packageManager.FindCurrentUserWinInstalledPackages(InfoCollection);
-                _packageManager.FindWinInstalledPackages(InfoCollection);
+                _packageManager.FindStorePackages(installedApplications);
+                _packageManager.FindCurrentUserWinInstalledPackages(installedApplications);
+                _packageManager.FindWinInstalledPackages(installedApplications);
 
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return InfoCollection;
+            return installedApplications;
         }
     }
 }

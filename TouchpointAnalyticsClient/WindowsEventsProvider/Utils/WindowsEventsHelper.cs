@@ -240,8 +240,8 @@ namespace WindowsEventsProvider.Utils
                     if (allFile != null && allFile.Length > 0)
                     {
                         // Files are sorted by last write time so that the first one written at or
-                        // after the event is chosen; if there is none, streamLogFile is null and the helper
-                        // is still queued with it.
+                        // after the event is chosen; if there is none, streamLogFile is null and the
+                        // helper is still queued with it.
                         var filesByWriteTime = allFile.OrderBy(item => item.LastWriteTime);
                         var streamLogFile = filesByWriteTime.Where(item => item.LastWriteTime >= eventDateTime).FirstOrDefault();
 

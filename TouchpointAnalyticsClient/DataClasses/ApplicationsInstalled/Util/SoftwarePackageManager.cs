@@ -85,7 +85,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         private readonly bool _includeSystemComponents = true;
         private readonly string _currentUserSecurityId = string.Empty;
         private readonly bool _is64BitOperatingSystem = true;
-        private readonly int _defaultStoreAppInstallState = 5;
+        private readonly int _defaultStoreAppInstallState = (int)InstallStateEnum.Installed;
         /// <summary>
         /// Pause after each registry subkey; at 500 ms, an Uninstall key with 200 subkeys takes
         /// about 100 seconds to walk.
@@ -208,11 +208,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         /// Writes resolved names back by the Index recorded at collection time, so the list must
         /// not be reordered or shrunk between collection and this call.
         /// </summary>
-        public void InsertWinStoreAppsData(List<WinStoreAppsInstallData> iwinStoreAppsData, List<ApplicationsInstalledDataClass> installedApplications)
+        public void InsertWinStoreAppsData(List<WinStoreAppsInstallData> winStoreAppsData, List<ApplicationsInstalledDataClass> installedApplications)
         {
-            if (iwinStoreAppsData != null && iwinStoreAppsData.Count() > 0)
+            if (winStoreAppsData != null && winStoreAppsData.Count() > 0)
             {
-                foreach (var item in iwinStoreAppsData)
+                foreach (var item in winStoreAppsData)
                 {
                     try
                     {                    
@@ -235,16 +235,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         /// ResourceString against the XML entries; returns false for empty text, fewer XML entries
         /// than queued items, or any failure.
         /// </summary>
-        public bool CompareWinStoreAppsXmlFiles(string iwinStoreAppsTextData)
+        public bool CompareWinStoreAppsXmlFiles(string winStoreAppsXmlText)
         {
             bool result = true;
             try
             {
-                if (!string.IsNullOrEmpty(iwinStoreAppsTextData))
+                if (!string.IsNullOrEmpty(winStoreAppsXmlText))
                 {
                     XmlDocument dataFile = new XmlDocument();
                     dataFile.XmlResolver = null;
-                    dataFile.LoadXml(iwinStoreAppsTextData);
+                    dataFile.LoadXml(winStoreAppsXmlText);
                     // The XML must hold at least as many entries as the queue; extra entries are
                     // allowed.
                     if (dataFile.GetElementsByTagName(_winStoreAppsXmlNode).Count >= _winStoreAppsInstallData.Count)
@@ -283,7 +283,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             }
             catch (Exception ex)
             {
-                LOG.Error("Failed to compare file " + iwinStoreAppsTextData + " and WinStoreAppsData. Error " + ex.Message);
+                LOG.Error("Failed to compare file " + winStoreAppsXmlText + " and WinStoreAppsData. Error " + ex.Message);
                 result = false;
             }
             return result;
@@ -547,11 +547,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                 // is used directly.
                 if (StoreAppHelper.GetWinStoreAppsResourceString(winAppDisplayName, applicationsInstalled.InstallFolder))
                 {
-                    var appIndex = new WinStoreAppsInstallData();
-                    appIndex.Index = winStoreAppIndex;
-                    appIndex.ResourceString = winAppDisplayName;
-                    appIndex.DisplayName = String.Empty;
-                    _winStoreAppsInstallData.Add(appIndex);
+                    var pendingStoreApp = new WinStoreAppsInstallData();
+                    pendingStoreApp.Index = winStoreAppIndex;
+                    pendingStoreApp.ResourceString = winAppDisplayName;
+                    pendingStoreApp.DisplayName = String.Empty;
+                    _winStoreAppsInstallData.Add(pendingStoreApp);
                 }
                 else
                 {
@@ -561,7 +561,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                 DateTime? installDate;
                 // Failures here are only logged, leaving the vendor and version empty and the
                 // install date null.
-                GetStoreAppPackageFamilyName(registryKey, out vendor, out version, out installDate);
+                GetStoreAppPackageDetails(registryKey, out vendor, out version, out installDate);
                 applicationsInstalled.Version = !string.IsNullOrEmpty(version) ? version : String.Empty;
                 applicationsInstalled.Vendor = !string.IsNullOrEmpty(vendor) ? vendor : string.Empty;
                 applicationsInstalled.InstallDate = installDate;
@@ -582,7 +582,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         /// Derives vendor, version and install date from the PackageID value; a missing ID is
         /// logged and leaves the defaults.
         /// </summary>
-        private void GetStoreAppPackageFamilyName(RegistryKey registryKey, out string vendor, out string version, out DateTime? installDate)
+        private void GetStoreAppPackageDetails(RegistryKey registryKey, out string vendor, out string version, out DateTime? installDate)
         {
             string packageID = string.Empty;
             vendor = string.Empty;
@@ -677,8 +677,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                     DateTime time = new DateTime(1601, 1, 1, 0, 0, 0, 0);
                     // InstallTime counts 100 ns ticks since 1601-01-01, and adding that base's
                     // Ticks converts it to a DateTime; the result's Kind is left unspecified.
-                    DateTime installTimeInDateTime = new DateTime((long)installTime + time.Ticks);
-                    return installTimeInDateTime;
+                    return new DateTime(installTime + time.Ticks);
                 }
                 else
                 {
@@ -748,7 +747,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             try
             {
                 int? estimatedSize = RegistryUtils.ReadValue<int?>(registryKey, propertyName);
-                appSize = estimatedSize != null ? (double?)FileSizeConvertor.ConvertKbToMb(Convert.ToInt32(estimatedSize)) : _defaultStoreAppSize;
+                appSize = estimatedSize != null ? (double?)FileSizeConvertor.ConvertKbToMb(estimatedSize.Value) : _defaultStoreAppSize;
             }
             catch { 
                 /*Size not found is not exception */ 
@@ -769,9 +768,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             {
                 applicationsInstalled.Name = GetWinApplicationDisplayName(registryKey, "DisplayName");
                 applicationsInstalled.InstallDate = GetWinApplicationInstallDate(ref registryKey, "InstallDate");
-                applicationsInstalled.InstallFolder = GetWinApplicatioInstallLocation(ref registryKey, "InstallLocation");
-                applicationsInstalled.Version = GetWinApplicatioVersion(ref registryKey, "DisplayVersion");
-                applicationsInstalled.Vendor = GetWinApplicatioVendor(ref registryKey, "Publisher");
+                applicationsInstalled.InstallFolder = GetWinApplicationInstallLocation(ref registryKey, "InstallLocation");
+                applicationsInstalled.Version = GetWinApplicationVersion(ref registryKey, "DisplayVersion");
+                applicationsInstalled.Vendor = GetWinApplicationVendor(ref registryKey, "Publisher");
                 // The key's full name is passed so the last path segment can be tested as an MSI
                 // product code.
                 applicationsInstalled.InstallState = GetWinApplicationInstallState(registryKey.ToString());
@@ -828,7 +827,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         /// Uses InstallLocation when it is present; otherwise it takes the folder part of the first
         /// fallback value that holds a path.
         /// </summary>
-        private string GetWinApplicatioInstallLocation(ref RegistryKey registryKey, string propertyName)
+        private string GetWinApplicationInstallLocation(ref RegistryKey registryKey, string propertyName)
         {
             string installLocation = null;
             installLocation = RegistryUtils.ReadValue(registryKey, propertyName);
@@ -867,7 +866,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             return installLocation;
         }
 
-        private string GetWinApplicatioVersion(ref RegistryKey registryKey, string propertyName)
+        private string GetWinApplicationVersion(ref RegistryKey registryKey, string propertyName)
         {
             string version = string.Empty;
             try
@@ -879,7 +878,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             return version;
         }
 
-        private string GetWinApplicatioVendor(ref RegistryKey registryKey, string propertyName)
+        private string GetWinApplicationVendor(ref RegistryKey registryKey, string propertyName)
         {
             string vendor = string.Empty;
             try

@@ -55,7 +55,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
         /// </summary>
         public static bool GetWinStoreAppsResourceString(string resourceString, string installedLocation)
         {
-            bool returnBool = false;
+            bool isResourceString = false;
             try
             {
                 if (!String.IsNullOrEmpty(resourceString))
@@ -64,7 +64,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
                     {
                         if (GetIsWindowsApp(installedLocation))
                         {
-                            returnBool = GetDisplayNameIsResourceString(resourceString);
+                            isResourceString = GetDisplayNameIsResourceString(resourceString);
                         }
                         else
                         {
@@ -87,7 +87,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.ApplicationsInstalled.Uti
             {
                 throw ex;
             }
-            return returnBool;
+            return isResourceString;
 
         }
     }
