@@ -68,7 +68,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Thermal
         static ThermalMonitorSensor()
         {
             _manufacturersList = GraphicsInfoUtils.GetManufacturerList();
-            _blackListManufacturersList = GetblackListManufacturers();
+            _blackListManufacturersList = GetBlackListManufacturers();
             // The manufacturer list and the blacklist are built first because both are handed to
             // the graphics utilities together with the thermal provider's process instance.
             _graphicUtils = new TouchpointGraphicsUtils(_manufacturersList, _callerName, ThermalProviderCommunicationServer.ProcessInstance, _blackListManufacturersList);

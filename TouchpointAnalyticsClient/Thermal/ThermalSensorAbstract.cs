@@ -43,7 +43,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Thermal
                 {
                     if (!string.IsNullOrEmpty(inputDataRow))
                     {
-                        ThermalMonitorSensor graphicTemperaturesDataClass = null;
                         foreach (GraphicsTemperaturesModel inputItem in JsonConvert.DeserializeObject<List<GraphicsTemperaturesModel>>(inputDataRow) ?? Enumerable.Empty<GraphicsTemperaturesModel>())
                         {
                             // Items whose id is not in manufacturersList are dropped. A null
@@ -51,13 +50,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Thermal
                             // skipping the row.
                             if (manufacturersList.Contains(inputItem.ManufacturerId))
                             {
-                                graphicTemperaturesDataClass = new ThermalMonitorSensor()
+                                graphicTemperaturesDataClasses.Add(new ThermalMonitorSensor()
                                 {
                                     Name = inputItem.ManufacturerId,
                                     TempValue = inputItem.GPUTemperatures,
                                     Source = inputItem.GraphicsName
-                                };
-                                graphicTemperaturesDataClasses.Add(graphicTemperaturesDataClass);
+                                });
                             }
                         }
                     }
@@ -75,7 +73,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Thermal
         /// To get the list of graphic manufactures which are added in black list
         /// </summary>
         /// <returns></returns>
-        protected static string[] GetblackListManufacturers()
+        protected static string[] GetBlackListManufacturers()
         {
             try
             {

@@ -34,7 +34,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         public string RequestedHardwareId { get; set; }
         public string RequestedProviderName { get; set; }
 
-        public bool IsSupportedManufacturePresent(HashSet<string> manufacturerIds)
+        public bool IsSupportedManufacturerPresent(HashSet<string> manufacturerIds)
         {
             return GetSupportedManufacturers(manufacturerIds).Count > 0;
         }

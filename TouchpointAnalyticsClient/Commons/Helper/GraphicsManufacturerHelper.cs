@@ -10,7 +10,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
 {
     public class GraphicsManufacturerHelper : IGraphicsManufacturerHelper
     {
-        public bool CheckWorkingStatusResposibility(string callerName, string manufacturerId)
+        public bool CheckWorkingStatusResponsibility(string callerName, string manufacturerId)
         {
             var blackListed = TaConfigurationFile.Instance.ReadList<string>($"GraphicsInfoProcss.BlackListed{callerName}Id");
             return blackListed == null || !blackListed.Contains(manufacturerId, StringComparer.OrdinalIgnoreCase);

@@ -8,6 +8,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// <summary>
         /// True when the caller is to collect the manufacturer's readings.
         /// </summary>
-        bool CheckWorkingStatusResposibility(string callerName, string manufacturerId);
+        bool CheckWorkingStatusResponsibility(string callerName, string manufacturerId);
     }
 }

@@ -153,21 +153,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
 	    private List<ThermalMonitorDataClass> FetchBatteryValues()
 	    {
             LOG.Debug("Fetching battery values [ThermalMonitor]");
-            return FetchValuesFromCasl(4, "Sensor", "Battery", "WMIBatteryInfo"); // 4 - battery thermal values
+            return FetchValuesFromCasl(ThermalCommon.BATTERY_COMMAND_CODE, "Sensor", "Battery", "WMIBatteryInfo"); // battery thermal values
         }
 
 	    // Get system values
 	    private List<ThermalMonitorDataClass> FetchSystemValues()
 	    {
             LOG.Debug("Fetching system values [ThermalMonitor]");
-            return FetchValuesFromCasl(6, "Sensor", "System", "WMIThermalDiags"); // 6 - miscellaneous thermal values
+            return FetchValuesFromCasl(ThermalCommon.SYSTEM_COMMAND_CODE, "Sensor", "System", "WMIThermalDiags"); // miscellaneous thermal values
         }
 
         private List<ThermalMonitorDataClass> FetchFanValues()
         {
             LOG.Debug("Fetching fan values [ThermalMonitor]");
             
-            return FetchValuesFromCasl(3, "Fan", "Fan", "WMIThermalDiags"); // 3 - fans rpm values
+            return FetchValuesFromCasl(ThermalCommon.FAN_COMMAND_CODE, "Fan", "Fan", "WMIThermalDiags"); // fans rpm values
         }
 
         /// <summary>
@@ -253,18 +253,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.Thermal
         }
 
         /// <summary>
-        /// Copies the byte at index of the CPU reply into lThermalvalue, so index 0 gives the
-        /// sensor count. On a null reply or any exception it only logs and leaves lThermalvalue
+        /// Copies the byte at index of the CPU reply into thermalValue, so index 0 gives the
+        /// sensor count. On a null reply or any exception it only logs and leaves thermalValue
         /// unchanged.
         /// </summary>
-        private void GetThermalInfo(int index, ref long lThermalvalue)
+        private void GetThermalInfo(int index, ref long thermalValue)
         {
             try
             {
                 byte[] cpuThermalValues = ThermalCommon.ExecuteCaslThermalDiagnosticCommand(0); // 0 - sensors fetch type
                 if (cpuThermalValues != null)
                 {
-                    lThermalvalue = cpuThermalValues[index];
+                    thermalValue = cpuThermalValues[index];
                 }
                 else
                 {

@@ -91,12 +91,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
             get
             {
                 string osVersion = string.Empty;
-                ProviderDataQuery query2 = new ProviderDataQuery("SELECT Version FROM Win32_OperatingSystem");
+                ProviderDataQuery osVersionQuery = new ProviderDataQuery("SELECT Version FROM Win32_OperatingSystem");
                 // If WMI returns several rows the last Version read wins; with no rows the string
                 // stays empty and the check fails.
-                while (query2.MoveNext())
+                while (osVersionQuery.MoveNext())
                 {
-                    osVersion = query2.ReadString("Version");
+                    osVersion = osVersionQuery.ReadString("Version");
                 }
 
                 Regex regex = new Regex("[1][0-9][.]");
@@ -183,8 +183,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                     getNvmeHealthDataSource(driveName, out errorStr, ref nvmeHealth);
                     // Freeing after every call means each drive read, including each retry, loads
                     // the library afresh.
-                    bool flag = FreeLibrary(handle);
-                    LOG.Debug("Free Libarry function retuned " + flag);
+                    bool freed = FreeLibrary(handle);
+                    LOG.Debug("Free Libarry function retuned " + freed);
                 }
                 else
                 {
@@ -213,8 +213,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
             List<NVMEDataClass> diskData = new List<NVMEDataClass>();
             errorValue = string.Empty;
             string error;
-            string query = $"select * from {Win32_DiskDrive}";
-            var diskQuery = new ProviderDataQuery(query);
+            var diskQuery = new ProviderDataQuery($"select * from {Win32_DiskDrive}");
             string diskDrive = string.Empty;
             // Each row is one physical disk; DeviceID (a path like \\.\PHYSICALDRIVE0) is the name
             // handed to the native helper.
@@ -300,10 +299,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                     ulong size = 0;
                     double totalSize = 0;
                     double freeSpace = 0;
-                    // done1 and done2 stop further accumulation of free and total bytes once each
+                    // freeSpaceDone and totalSizeDone stop further accumulation of free and total bytes once each
                     // has a result, so a retry pass does not add the same volumes twice.
-                    var done1 = false;
-                    var done2 = false;
+                    var freeSpaceDone = false;
+                    var totalSizeDone = false;
                     var retriesLeftResult = TaConfigurationFile.Instance.ReadInt("providers.NVME.loopRetryCount") ?? LoopRetryCount;
                     var intervalInMS = TaConfigurationFile.Instance.ReadInt("providers.NVME.loopIntervalInMS") ?? LoopIntervalInMS;
                     try
@@ -318,8 +317,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                                 // Builds the list of partition object paths that appear as
                                 // Antecedent in Win32_LogicalDiskToPartition; the list is rebuilt
                                 // for every partition.
-                                List<string> resultantPath = GenrateRelativePath(Win32_LogicalDiskToPartition);
-                                foreach (string logicalPath in resultantPath)
+                                List<string> relativePaths = GenerateRelativePaths(Win32_LogicalDiskToPartition);
+                                foreach (string logicalPath in relativePaths)
                                 {
                                     // Matches by substring: a partition named "Disk #0, Partition
                                     // #1" selects the path Win32_DiskPartition.DeviceID="Disk #0,
@@ -336,12 +335,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
 
                                     while (queryLogical.MoveNext())
                                     {
-                                        if (!done1)
+                                        if (!freeSpaceDone)
                                         {
                                             free += queryLogical.ReadUlong("FreeSpace");
                                         }
 
-                                        if (!done2)
+                                        if (!totalSizeDone)
                                         {
                                             size += queryLogical.ReadUlong("Size");
                                         }
@@ -361,13 +360,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                                 totalSize = Math.Round(size / (double)OneMb, 0);
                             }
 
-                            // freeSpace is never negative, so done1 becomes true after the first
-                            // pass; done2 needs a positive total, so a drive with no lettered
+                            // freeSpace is never negative, so freeSpaceDone becomes true after the first
+                            // pass; totalSizeDone needs a positive total, so a drive with no lettered
                             // volume keeps retrying until retries run out.
-                            done1 = done1 || freeSpace >= 0;
-                            done2 = done2 || totalSize > 0;
+                            freeSpaceDone = freeSpaceDone || freeSpace >= 0;
+                            totalSizeDone = totalSizeDone || totalSize > 0;
 
-                            if ((done1 && done2) || retriesLeftResult <= 0)
+                            if ((freeSpaceDone && totalSizeDone) || retriesLeftResult <= 0)
                             {
                                 break;
                             }
@@ -456,11 +455,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
         /// </summary>
         /// <param name="wmiClassName"></param>
         /// <returns></returns>
-        private List<string> GenrateRelativePath(string wmiClassName)
+        private List<string> GenerateRelativePaths(string wmiClassName)
         {
             // Returns distinct relative object paths taken from each association's Antecedent
             // reference; any class other than the two handled cases yields an empty list.
-            List<string> logicalDrives = new List<string>();
+            List<string> relativePaths = new List<string>();
             var query = "Select * from " + wmiClassName;
             ProviderDataQuery queryData = null;
             string partition = string.Empty;
@@ -490,15 +489,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                         string[] arr = partition.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         // Paths are kept only when exactly two pieces result, so any reference
                         // with more colons is dropped, and duplicates are skipped.
-                        if (arr != null && arr.Length == 2 && !logicalDrives.Contains(arr[1]))
+                        if (arr != null && arr.Length == 2 && !relativePaths.Contains(arr[1]))
                         {
-                            logicalDrives.Add(arr[1]);
+                            relativePaths.Add(arr[1]);
                         }
                     }
                 }
             }
 
-            return logicalDrives;
+            return relativePaths;
         }
 
         /// <summary>

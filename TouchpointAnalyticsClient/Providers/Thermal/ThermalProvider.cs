@@ -183,7 +183,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
             try
             {
                 manufacturersIdsList = GraphicsInfoUtils.GetManufacturerList();
-                if (GPUProcessHandler.IsSupportedManufacturePresent(manufacturersIdsList))
+                if (GPUProcessHandler.IsSupportedManufacturerPresent(manufacturersIdsList))
                 {
                     LOG.Debug($"Found graphics cards to collect data");
                     // These ids are both the ones requested one by one below and, joined with
@@ -208,13 +208,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                         SharedMemoryHelper sharedMemory = new SharedMemoryHelper(SharedMemoryHelper.GraphicsTemperatureType);
                         graphicsTemperatures = new List<GraphicsTemperaturesModel>();
 
-                        Semaphore processCanReadSempahore;
+                        Semaphore processCanReadSemaphore;
                         // Each named semaphore is opened if another process already created it;
                         // otherwise it is created with count 0 and maximum 1. Because of this, the
                         // first wait blocks until the helper releases the write semaphore.
-                        if (!Semaphore.TryOpenExisting("GPUTemperatureRead", out processCanReadSempahore))
+                        if (!Semaphore.TryOpenExisting("GPUTemperatureRead", out processCanReadSemaphore))
                         {
-                            processCanReadSempahore = new Semaphore(0, 1, "GPUTemperatureRead");
+                            processCanReadSemaphore = new Semaphore(0, 1, "GPUTemperatureRead");
                         }
                         Semaphore processCanWriteSemaphore;
                         if (!Semaphore.TryOpenExisting("GPUTemperatureWrite", out processCanWriteSemaphore))
@@ -228,14 +228,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                         {   //To handle duplicate process.
                             // An id whose working status is false for this provider is skipped
                             // without any exchange and is only logged at Debug level.
-                            if (_manufacturerHelper.CheckWorkingStatusResposibility(Name, id))
+                            if (_manufacturerHelper.CheckWorkingStatusResponsibility(Name, id))
                             {
                                 LOG.Debug($"Collect data for '{id}'");
                                 // The handler records which id and provider the current exchange
                                 // is for before the shared-memory round trip starts.
                                 GPUProcessHandler.RequestedHardwareId = id;
                                 GPUProcessHandler.RequestedProviderName = Name;
-                                if (!CollectDataViaSharedMemory(id, sharedMemory, processCanReadSempahore, processCanWriteSemaphore, graphicsTemperatures))
+                                if (!CollectDataViaSharedMemory(id, sharedMemory, processCanReadSemaphore, processCanWriteSemaphore, graphicsTemperatures))
                                 {
                                     LOG.Debug($"No data returned for '{id}'");
                                     // Failed ids are gathered here, and readings already appended
@@ -248,7 +248,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                                 LOG.Debug($"Working Status is 'False' for provider : '{Name}' and Id : '{id}'");
                             }
                         }
-                        processCanReadSempahore.Dispose();
+                        processCanReadSemaphore.Dispose();
                         processCanWriteSemaphore.Dispose();
                     }
                 }
@@ -258,7 +258,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                 // Any exception from manufacturer discovery, helper start-up or semaphore setup
                 // lands here. It is logged and written to the event log, and collection then goes
                 // on with the firmware sources below.
-                string exceptionMsg = string.Format($"Error collecting data for {Name}");
+                string exceptionMsg = $"Error collecting data for {Name}";
                 LOG.Warn(exceptionMsg, exp);
                 EventLogUtils.WriteEntryInEvents(exceptionMsg, EventLogEntryType.Warning, WindowsEventCodes.EVENT_THERMAL_HPGRAPHICS_LIB_NOT_RETURNED_ANY_DATA);
             }
@@ -394,12 +394,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
             LOG.Debug("Fetching battery values");
             // Battery, system and fan readings all go through FetchValuesFromCasl and differ only
             // in command code, thermal type, name prefix and source label.
-            List<Commons.Objects.DataClass> cpuValues = FetchValuesFromCasl(
+            return FetchValuesFromCasl(
                 ThermalCommon.BATTERY_COMMAND_CODE,
                 "Sensor",
                 "Battery",
                 "WMIBatteryInfo");
-            return cpuValues;
         }
 
         /// <summary>
@@ -409,12 +408,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
         List<Commons.Objects.DataClass> FetchSystemValues()
         {
             LOG.Debug("Fetching system values");
-            List<Commons.Objects.DataClass> cpuValues = FetchValuesFromCasl(
+            return FetchValuesFromCasl(
                 ThermalCommon.SYSTEM_COMMAND_CODE,
                 "Sensor",
                 "System",
                 "WMIThermalDiags");
-            return cpuValues;
         }
 
         /// <summary>
@@ -425,12 +423,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
         {
             LOG.Debug("Fetching fan values");
             // Fan records use the thermal type Fan, while every other firmware source uses Sensor.
-            List<Commons.Objects.DataClass> cpuValues = FetchValuesFromCasl(
+            return FetchValuesFromCasl(
                 ThermalCommon.FAN_COMMAND_CODE,
                 "Fan",
                 "Fan",
                 "WMIThermalDiags");
-            return cpuValues;
         }
 
         /// <summary>
@@ -442,7 +439,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
             // Being virtual, this method can be overridden to supply readings without calling the
             // firmware. A null or empty reply gives no records. Otherwise the first byte is the
             // count: {1, 38} with the name Battery gives Battery-1 = 38.
-            List<Commons.Objects.DataClass> cpuValues = new List<Commons.Objects.DataClass>();
+            List<Commons.Objects.DataClass> dataClasses = new List<Commons.Objects.DataClass>();
             byte[] temperatures = ThermalCommon.ExecuteCaslThermalDiagnosticCommand(commandCode);
 
             if (temperatures != null && temperatures.Length != 0)
@@ -450,7 +447,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                 byte qttTemperatures = temperatures[0];
                 for (int i = 1; i <= qttTemperatures; i++)
                 {
-                    cpuValues.Add(new ThermalDataClass()
+                    dataClasses.Add(new ThermalDataClass()
                     {
                         DateTime = DateTime.Now,
                         ThermalType = thermalType,
@@ -460,7 +457,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Thermal
                     });
                 }
             }
-            return cpuValues;
+            return dataClasses;
         }
 
         /// <summary>
