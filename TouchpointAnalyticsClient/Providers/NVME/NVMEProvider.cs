@@ -299,8 +299,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                     ulong size = 0;
                     double totalSize = 0;
                     double freeSpace = 0;
-                    // freeSpaceDone and totalSizeDone stop further accumulation of free and total bytes once each
-                    // has a result, so a retry pass does not add the same volumes twice.
+                    // freeSpaceDone and totalSizeDone stop further accumulation of free and total
+                    // bytes once each has a result, so a retry pass does not add the same volumes
+                    // twice.
                     var freeSpaceDone = false;
                     var totalSizeDone = false;
                     var retriesLeftResult = TaConfigurationFile.Instance.ReadInt("providers.NVME.loopRetryCount") ?? LoopRetryCount;
@@ -360,9 +361,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.NVME
                                 totalSize = Math.Round(size / (double)OneMb, 0);
                             }
 
-                            // freeSpace is never negative, so freeSpaceDone becomes true after the first
-                            // pass; totalSizeDone needs a positive total, so a drive with no lettered
-                            // volume keeps retrying until retries run out.
+                            // freeSpace is never negative, so freeSpaceDone becomes true after the
+                            // first pass; totalSizeDone needs a positive total, so a drive with no
+                            // lettered volume keeps retrying until retries run out.
                             freeSpaceDone = freeSpaceDone || freeSpace >= 0;
                             totalSizeDone = totalSizeDone || totalSize > 0;
 
